@@ -238,11 +238,13 @@ public sealed class RenlaFenPlugin : BaseUnityPlugin
                 return;
             }
 
-            // Applies every [HarmonyPatch] class in this assembly, including
-            // PlayerRemovePiecePatch below.
-            Harmony.PatchAll(typeof(RenlaFenPlugin).Assembly);
             new Airships.CalsafenAirshipRegistry(this).Register();
             new Parrots.ParrotRegistry(this).Register();
+            // Applies every [HarmonyPatch] class in this assembly, including
+            // PlayerRemovePiecePatch below. It runs after the registries, because the Prepare of
+            // the ServerDevcommands diagnostic reads the parrot config that ParrotRegistry sets.
+            Harmony.PatchAll(typeof(RenlaFenPlugin).Assembly);
+            CommandManager.Instance.AddConsoleCommand(new RemoveCalsafenPiecesCommand());
 
             // The category must exist before pieces are added to it. The bundle, the house prefab
             // and then the dancers depend on each other in that order.
@@ -252,6 +254,7 @@ public sealed class RenlaFenPlugin : BaseUnityPlugin
                 _bundle = LoadEmbeddedDancerBundle();
                 _whoreHousePrefab = LoadWhoreHousePrefab(_bundle);
                 RegisterDancerPrefabs(_whoreHousePrefab);
+                StartCoroutine(RegisterStructurePrefabsWhenReady());
             }
         }
         catch (Exception ex)
@@ -1489,6 +1492,33 @@ public sealed class RenlaFenPlugin : BaseUnityPlugin
     {
         string value = entry?.Value?.Trim() ?? string.Empty;
         return string.IsNullOrWhiteSpace(value) ? fallback : value;
+    }
+
+    /// <summary>
+    /// Console command for RemoveCalsafenPieces: "calsafen_remove [radius]".
+    /// </summary>
+    private sealed class RemoveCalsafenPiecesCommand : ConsoleCommand
+    {
+        public override string Name => "calsafen_remove";
+
+        public override string Help => "Removes placed Calsafen pieces, or only those within [radius] metres of the player.";
+
+        public override void Run(string[] args)
+        {
+            float? radius = null;
+            if (args.Length > 0)
+            {
+                if (!float.TryParse(args[0], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out float value))
+                {
+                    global::Console.instance.AddString($"{Name} [radius]: {Help}");
+                    return;
+                }
+
+                radius = value;
+            }
+
+            global::Console.instance.AddString($"Removed {RemoveCalsafenPieces(radius)} Calsafen pieces.");
+        }
     }
 
     [HarmonyPatch(typeof(Player), "RemovePiece")]

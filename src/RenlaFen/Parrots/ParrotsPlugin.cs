@@ -49,6 +49,7 @@ namespace RenlaFen.Parrots
 
         internal static void RegisterLocalizations()
         {
+            ParrotOriginalLocalization.Register();
             s_localizationsRegistered = true;
         }
 

@@ -1,0 +1,245 @@
+// Stand-in for Unity's Component, Behaviour and MonoBehaviour (with coroutines)
+// (engine stand-in; see README).
+using System;
+using System.Collections;
+using System.Collections.Generic;
+
+namespace UnityEngine
+{
+    public class Component : Object
+    {
+        [NonSerialized] internal GameObject m_gameObject;
+
+        public GameObject gameObject => m_gameObject;
+
+        public Transform transform => m_gameObject?.m_transform;
+
+        internal override string GetName() => m_gameObject != null ? m_gameObject.name : m_name;
+
+        internal override void SetName(string value)
+        {
+            if (m_gameObject != null)
+            {
+                m_gameObject.name = value;
+            }
+        }
+
+        public T GetComponent<T>() => m_gameObject.GetComponent<T>();
+
+        public Component GetComponent(Type type) => m_gameObject.GetComponent(type);
+
+        public T[] GetComponents<T>() => m_gameObject.GetComponents<T>();
+
+        public T GetComponentInChildren<T>() => m_gameObject.GetComponentInChildren<T>(false);
+
+        public T GetComponentInChildren<T>(bool includeInactive) => m_gameObject.GetComponentInChildren<T>(includeInactive);
+
+        public T[] GetComponentsInChildren<T>() => m_gameObject.GetComponentsInChildren<T>(false);
+
+        public T[] GetComponentsInChildren<T>(bool includeInactive) => m_gameObject.GetComponentsInChildren<T>(includeInactive);
+
+        public T GetComponentInParent<T>() => m_gameObject.GetComponentInParent<T>(false);
+
+        public T GetComponentInParent<T>(bool includeInactive) => m_gameObject.GetComponentInParent<T>(includeInactive);
+    }
+
+    public class Behaviour : Component
+    {
+        internal bool m_enabled = true;
+
+        public bool enabled
+        {
+            get => m_enabled;
+            set
+            {
+                if (m_enabled == value)
+                {
+                    return;
+                }
+
+                m_enabled = value;
+                if (this is MonoBehaviour behaviour && m_gameObject != null)
+                {
+                    Engine.RefreshBehaviour(behaviour);
+                }
+            }
+        }
+
+        public bool isActiveAndEnabled => m_enabled && m_gameObject != null && m_gameObject.Live;
+    }
+
+    /// <summary>
+    /// Scripts. The engine calls their Awake/OnEnable/Start/Update/FixedUpdate/LateUpdate/OnDisable/
+    /// OnDestroy methods, of any visibility, found along the class chain (see Engine).
+    /// </summary>
+    public class MonoBehaviour : Behaviour
+    {
+        [NonSerialized] internal bool m_awoken;
+        /// <summary>OnEnable has run and OnDisable has not run since.</summary>
+        [NonSerialized] internal bool m_live;
+        [NonSerialized] internal bool m_started;
+        [NonSerialized] internal readonly List<Coroutine> m_coroutines = new List<Coroutine>();
+
+        public Coroutine StartCoroutine(IEnumerator routine)
+        {
+            if (routine == null)
+            {
+                throw new NullReferenceException("routine is null");
+            }
+
+            if (m_gameObject == null || !m_gameObject.Live)
+            {
+                Debug.LogError($"Coroutine couldn't be started because the the game object '{name}' is inactive!");
+                return null;
+            }
+
+            Coroutine coroutine = new Coroutine(this, routine);
+            m_coroutines.Add(coroutine);
+            Engine.Coroutines.Add(coroutine);
+            coroutine.Step();
+            return coroutine;
+        }
+
+        public void StopCoroutine(Coroutine routine)
+        {
+            routine?.Stop();
+        }
+
+        public void StopCoroutine(IEnumerator routine)
+        {
+            foreach (Coroutine coroutine in m_coroutines.ToArray())
+            {
+                if (coroutine.m_root == routine)
+                {
+                    coroutine.Stop();
+                }
+            }
+        }
+
+        public void StopAllCoroutines()
+        {
+            foreach (Coroutine coroutine in m_coroutines.ToArray())
+            {
+                coroutine.Stop();
+            }
+        }
+    }
+
+    public class YieldInstruction
+    {
+    }
+
+    /// <summary>Resumes the coroutine once this much game time (Time.time) has passed.</summary>
+    public sealed class WaitForSeconds : YieldInstruction
+    {
+        internal readonly float m_Seconds;
+
+        public WaitForSeconds(float seconds)
+        {
+            m_Seconds = seconds;
+        }
+    }
+
+    /// <summary>
+    /// A running coroutine. yield return null waits for the next frame, WaitForSeconds for game time,
+    /// a nested IEnumerator runs inside, a Coroutine is waited for.
+    /// </summary>
+    public sealed class Coroutine : YieldInstruction
+    {
+        internal readonly MonoBehaviour m_owner;
+        internal readonly IEnumerator m_root;
+        private readonly Stack<IEnumerator> m_stack = new Stack<IEnumerator>();
+        internal bool m_done;
+        private int m_resumeFrame;
+        private float m_resumeTime = -1f;
+        private Coroutine m_waitFor;
+
+        internal Coroutine(MonoBehaviour owner, IEnumerator routine)
+        {
+            m_owner = owner;
+            m_root = routine;
+            m_stack.Push(routine);
+        }
+
+        internal bool Due
+        {
+            get
+            {
+                if (m_waitFor != null)
+                {
+                    return m_waitFor.m_done;
+                }
+
+                if (m_resumeTime >= 0f)
+                {
+                    return Time.time >= m_resumeTime;
+                }
+
+                return Time.frameCount >= m_resumeFrame;
+            }
+        }
+
+        internal void Stop()
+        {
+            m_done = true;
+            m_owner.m_coroutines.Remove(this);
+            Engine.Coroutines.Remove(this);
+        }
+
+        /// <summary>Runs the routine up to its next yield.</summary>
+        internal void Step()
+        {
+            m_waitFor = null;
+            m_resumeTime = -1f;
+            while (!m_done)
+            {
+                IEnumerator top = m_stack.Peek();
+                bool moved;
+                try
+                {
+                    moved = top.MoveNext();
+                }
+                catch (Exception e)
+                {
+                    Debug.LogException(e);
+                    Stop();
+                    return;
+                }
+
+                if (m_done)
+                {
+                    return;
+                }
+
+                if (!moved)
+                {
+                    m_stack.Pop();
+                    if (m_stack.Count == 0)
+                    {
+                        Stop();
+                        return;
+                    }
+
+                    continue;
+                }
+
+                object yielded = top.Current;
+                switch (yielded)
+                {
+                    case WaitForSeconds wait:
+                        m_resumeTime = Time.time + wait.m_Seconds;
+                        return;
+                    case Coroutine other:
+                        m_waitFor = other;
+                        return;
+                    case IEnumerator nested:
+                        m_stack.Push(nested);
+                        continue;
+                    default:
+                        m_resumeFrame = Time.frameCount + 1;
+                        return;
+                }
+            }
+        }
+    }
+}

@@ -1,0 +1,132 @@
+// Stand-in for Valheim's small shared classes: EffectList, CharacterDrop, ZSyncTransform, Floating,
+// ImpactEffect (game stand-in; see README).
+using System;
+using System.Collections.Generic;
+using System.Runtime.CompilerServices;
+using UnityEngine;
+
+/// <summary>A set of effect prefabs (sounds, particles) spawned together.</summary>
+[Serializable]
+public class EffectList
+{
+    [Serializable]
+    public class EffectData
+    {
+        public GameObject m_prefab;
+        public bool m_enabled = true;
+    }
+
+    public EffectData[] m_effectPrefabs = new EffectData[0];
+
+    /// <summary>Instantiates each enabled prefab at the pose (under baseParent if given, scaled); returns them.</summary>
+    public GameObject[] Create(Vector3 basePos, Quaternion baseRot, Transform baseParent = null, float scale = 1f)
+    {
+        List<GameObject> created = new List<GameObject>();
+        foreach (EffectData effect in m_effectPrefabs ?? new EffectData[0])
+        {
+            if (effect == null || !effect.m_enabled || effect.m_prefab == null)
+            {
+                continue;
+            }
+
+            GameObject go = UnityEngine.Object.Instantiate(effect.m_prefab, basePos, baseRot);
+            if (baseParent != null)
+            {
+                go.transform.SetParent(baseParent, true);
+            }
+
+            if (scale != 1f)
+            {
+                go.transform.localScale *= scale;
+            }
+
+            created.Add(go);
+        }
+
+        return created.ToArray();
+    }
+}
+
+/// <summary>What a creature drops when it dies.</summary>
+public class CharacterDrop : MonoBehaviour
+{
+    [Serializable]
+    public class Drop
+    {
+        public GameObject m_prefab;
+        public int m_amountMin = 1;
+        public int m_amountMax = 1;
+        public float m_chance = 1f;
+        public bool m_onePerPlayer;
+        public bool m_levelMultiplier = true;
+    }
+
+    public List<Drop> m_drops = new List<Drop>();
+
+    private Character m_character;
+
+    /// <summary>Listens for the creature's death.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void Start()
+    {
+        m_character = GetComponent<Character>();
+        if (m_character != null)
+        {
+            m_character.m_onDeath += OnDeath;
+        }
+    }
+
+    /// <summary>Each drop, by its chance: between min and max of its prefab (times the level when m_levelMultiplier).</summary>
+    private void OnDeath()
+    {
+        Vector3 position = transform.position + Vector3.up * 0.5f;
+        foreach (Drop drop in m_drops)
+        {
+            if (drop == null || drop.m_prefab == null || UnityEngine.Random.value > drop.m_chance)
+            {
+                continue;
+            }
+
+            int amount = UnityEngine.Random.Range(drop.m_amountMin, drop.m_amountMax + 1);
+            if (drop.m_levelMultiplier)
+            {
+                amount *= Mathf.Max(1, m_character.GetLevel());
+            }
+
+            for (int i = 0; i < amount; i++)
+            {
+                UnityEngine.Object.Instantiate(drop.m_prefab, position + new Vector3(UnityEngine.Random.Range(-0.5f, 0.5f), 0f, UnityEngine.Random.Range(-0.5f, 0.5f)), Quaternion.identity);
+            }
+        }
+    }
+}
+
+/// <summary>Keeps the ZDO's pose up to date with the owner's transform.</summary>
+public class ZSyncTransform : MonoBehaviour
+{
+    private ZNetView m_nview;
+
+    private void Awake()
+    {
+        m_nview = GetComponent<ZNetView>();
+    }
+
+    private void LateUpdate()
+    {
+        if (m_nview != null && m_nview.IsValid() && m_nview.IsOwner())
+        {
+            m_nview.GetZDO().SetPosition(transform.position);
+            m_nview.GetZDO().SetRotation(transform.rotation);
+        }
+    }
+}
+
+/// <summary>Makes an object float on water (there is no water in the stand-in).</summary>
+public class Floating : MonoBehaviour
+{
+}
+
+/// <summary>Plays effects when an object hits something (there are no collisions in the stand-in).</summary>
+public class ImpactEffect : MonoBehaviour
+{
+}
