@@ -20,7 +20,23 @@ namespace Jotunn.Managers
         private static PrefabManager _instance;
         private readonly Dictionary<string, GameObject> _prefabs = new Dictionary<string, GameObject>(StringComparer.Ordinal);
 
+        private static GameObject _container;
+
         public static PrefabManager Instance => _instance ?? (_instance = new PrefabManager());
+
+        private static Transform Container
+        {
+            get
+            {
+                if (_container == null)
+                {
+                    _container = new GameObject("_JotunnPrefabs");
+                    _container.SetActive(false);
+                    UnityEngine.Object.DontDestroyOnLoad(_container);
+                }
+                return _container.transform;
+            }
+        }
 
         /// <summary>Raised after the added prefabs went into a waking ZNetScene.</summary>
         public static event Action OnPrefabsRegistered;
@@ -54,6 +70,11 @@ namespace Jotunn.Managers
                 return false;
             }
             _prefabs[prefab.name] = prefab;
+            // A scene object handed over is parked under an inactive parent, so it gets no lifecycle of its own.
+            if (prefab.scene.IsValid() && prefab.transform.parent == null)
+            {
+                prefab.transform.SetParent(Container, true);
+            }
             if (ZNetScene.instance != null)
             {
                 AddToScene(ZNetScene.instance, prefab);
@@ -269,6 +290,7 @@ namespace Jotunn.Managers
         private readonly Dictionary<string, Piece.PieceCategory> _customCategories = new Dictionary<string, Piece.PieceCategory>(StringComparer.OrdinalIgnoreCase);
         private readonly List<KeyValuePair<string, string>> _tableCategories = new List<KeyValuePair<string, string>>();
         private readonly List<KeyValuePair<PieceTable, GameObject>> _placed = new List<KeyValuePair<PieceTable, GameObject>>();
+        private readonly List<KeyValuePair<PieceTable, Piece.PieceCategory>> _recorded = new List<KeyValuePair<PieceTable, Piece.PieceCategory>>();
 
         public static PieceManager Instance => _instance ?? (_instance = new PieceManager());
 
@@ -375,7 +397,7 @@ namespace Jotunn.Managers
             }
         }
 
-        /// <summary>Takes the pieces back out of the tables they were put on and forgets them.</summary>
+        /// <summary>Takes the pieces and recorded categories back out of their tables and forgets them.</summary>
         internal static void Reset()
         {
             if (_instance != null)
@@ -385,6 +407,15 @@ namespace Jotunn.Managers
                     if (placed.Key != null)
                     {
                         placed.Key.m_pieces.Remove(placed.Value);
+                    }
+                }
+                foreach (KeyValuePair<PieceTable, Piece.PieceCategory> recorded in _instance._recorded)
+                {
+                    int index = recorded.Key != null ? recorded.Key.m_categories.IndexOf(recorded.Value) : -1;
+                    if (index >= 0)
+                    {
+                        recorded.Key.m_categories.RemoveAt(index);
+                        recorded.Key.m_categoryLabels.RemoveAt(index);
                     }
                 }
             }
@@ -419,7 +450,7 @@ namespace Jotunn.Managers
             return created;
         }
 
-        private static void RecordCategory(PieceTable table, Piece.PieceCategory category, string label)
+        private void RecordCategory(PieceTable table, Piece.PieceCategory category, string label)
         {
             if (table.m_categories.Contains(category))
             {
@@ -427,6 +458,7 @@ namespace Jotunn.Managers
             }
             table.m_categories.Add(category);
             table.m_categoryLabels.Add(label);
+            _recorded.Add(new KeyValuePair<PieceTable, Piece.PieceCategory>(table, category));
         }
     }
 

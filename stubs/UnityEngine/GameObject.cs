@@ -86,6 +86,9 @@ namespace UnityEngine
         /// <summary>Scene objects get lifecycle; prefab assets loaded from a bundle do not.</summary>
         internal bool InScene => !m_transform.root.m_gameObject.m_asset;
 
+        /// <summary>Valid for scene objects, invalid for prefab assets loaded from a bundle.</summary>
+        public SceneManagement.Scene scene => new SceneManagement.Scene(InScene);
+
         /// <summary>Active in the scene's hierarchy and not being destroyed: components may run.</summary>
         internal bool Live => !m_destroyed && !m_dying && InScene && activeInHierarchy;
 
