@@ -48,7 +48,7 @@ foreach (GameObject tool in ObjectDB.instance.m_items)
 
     System.Console.WriteLine($"Piece table of {tool.name}:");
     foreach (IGrouping<string, Piece> category in table.m_pieces.Select(prefab => prefab.GetComponent<Piece>())
-        .Where(piece => piece != null && piece.name.StartsWith("Calsafen_", StringComparison.Ordinal) || piece.name.StartsWith("piece_calsafen_", StringComparison.Ordinal))
+        .Where(piece => piece != null && (piece.name.StartsWith("Calsafen_", StringComparison.Ordinal) || piece.name.StartsWith("piece_calsafen_", StringComparison.Ordinal)))
         .GroupBy(piece => CategoryName(table, piece.m_category)))
     {
         System.Console.WriteLine($"  [{category.Key}]");

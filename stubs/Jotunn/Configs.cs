@@ -28,7 +28,7 @@ namespace Jotunn.Configs
         public RequirementConfig[] Requirements { get; set; } = Array.Empty<RequirementConfig>();
     }
 
-    /// <summary>An item's display texts and, when it has requirements, its recipe.</summary>
+    /// <summary>An item's display texts and its recipe (with no requirements a free one).</summary>
     public class ItemConfig
     {
         public string Name { get; set; }

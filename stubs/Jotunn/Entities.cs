@@ -52,8 +52,8 @@ namespace Jotunn.Entities
 
     /// <summary>
     /// An item prefab loaded by name from a bundle. The config's name and description go onto the
-    /// item's shared data at once; with requirements it also gets a recipe "Recipe_&lt;prefab&gt;",
-    /// whose costs and station are resolved when ObjectDB comes up.
+    /// item's shared data at once; with a config it also gets a recipe "Recipe_&lt;prefab&gt;" (off
+    /// unless Enabled), whose costs and station are resolved when ObjectDB comes up.
     /// </summary>
     public class CustomItem
     {
@@ -85,7 +85,7 @@ namespace Jotunn.Entities
             {
                 shared.m_description = config.Description;
             }
-            if (config.Requirements != null && config.Requirements.Length > 0)
+            if (itemConfig != null)
             {
                 Recipe recipe = ScriptableObject.CreateInstance<Recipe>();
                 recipe.name = "Recipe_" + ItemPrefab.name;
@@ -105,7 +105,7 @@ namespace Jotunn.Entities
 
         public ItemDrop ItemDrop { get; set; }
 
-        /// <summary>Null when the config gives no requirements.</summary>
+        /// <summary>Null when no config was given.</summary>
         public CustomRecipe Recipe { get; set; }
     }
 

@@ -68,7 +68,7 @@ namespace UnityEngine
         [NonSerialized] private readonly Dictionary<string, bool> m_bools = new Dictionary<string, bool>();
         [NonSerialized] private float m_stateTime;
 
-        public float speed { get; set; } = 1f;
+        internal float speed = 1f;
 
         /// <summary>The parameters this animator has been given values for.</summary>
         public int parameterCount => m_floats.Count + m_bools.Count;
@@ -125,7 +125,7 @@ namespace UnityEngine
         }
 
         /// <summary>A stable hash of a state or parameter name (FNV-1a).</summary>
-        public static int StringToHash(string name)
+        internal static int StringToHash(string name)
         {
             unchecked
             {

@@ -28,10 +28,6 @@ namespace UnityEngine
         /// <summary>Set while the object is being destroyed: it can no longer become active.</summary>
         internal bool m_dying;
 
-        public GameObject() : this("New Game Object")
-        {
-        }
-
         public GameObject(string name) : this(name, false)
         {
         }

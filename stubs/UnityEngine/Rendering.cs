@@ -46,7 +46,7 @@ namespace UnityEngine
             }
         }
 
-        public Material sharedMaterial
+        internal Material sharedMaterial
         {
             get => m_materials.Length > 0 ? m_materials[0] : null;
             set
@@ -215,7 +215,7 @@ namespace UnityEngine
 
         public Color GetColor(string name) => GetColor(Shader.PropertyToID(name));
 
-        public Color GetColor(int nameID) => m_colors.TryGetValue(nameID, out Color value) ? value : Color.white;
+        internal Color GetColor(int nameID) => m_colors.TryGetValue(nameID, out Color value) ? value : Color.white;
     }
 
     /// <summary>Per-renderer property overrides.</summary>
@@ -226,8 +226,6 @@ namespace UnityEngine
         public bool isEmpty => m_colors.Count == 0;
 
         public void SetColor(int nameID, Color value) => m_colors[nameID] = value;
-
-        public void SetColor(string name, Color value) => SetColor(Shader.PropertyToID(name), value);
 
         public Color GetColor(int nameID) => m_colors.TryGetValue(nameID, out Color value) ? value : new Color(0f, 0f, 0f, 0f);
 
@@ -259,7 +257,7 @@ namespace UnityEngine
         private Color32[] m_pixels;
         private bool m_readable = true;
 
-        public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true)
+        internal Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true)
         {
         }
 
@@ -267,11 +265,8 @@ namespace UnityEngine
         {
             m_width = width;
             m_height = height;
-            format = textureFormat;
             m_pixels = new Color32[width * height];
         }
-
-        public TextureFormat format { get; }
 
         public bool isReadable => m_readable;
 

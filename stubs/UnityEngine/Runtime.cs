@@ -18,7 +18,7 @@ namespace UnityEngine
         /// <summary>The frame's duration; inside FixedUpdate the fixed step.</summary>
         public static float deltaTime => s_deltaTime;
 
-        public static float fixedDeltaTime { get; set; } = 0.02f;
+        public static float fixedDeltaTime { get; } = 0.02f;
 
         public static int frameCount => s_frameCount;
     }
@@ -73,10 +73,6 @@ namespace UnityEngine
     public enum KeyCode
     {
         None = 0,
-        Backspace = 8,
-        Tab = 9,
-        Return = 13,
-        Escape = 27,
         Space = 32,
         Alpha0 = 48,
         Alpha1 = 49,
@@ -114,11 +110,6 @@ namespace UnityEngine
         X = 120,
         Y = 121,
         Z = 122,
-        Delete = 127,
-        UpArrow = 273,
-        DownArrow = 274,
-        RightArrow = 275,
-        LeftArrow = 276,
         F1 = 282,
         F2 = 283,
         F3 = 284,
@@ -134,12 +125,7 @@ namespace UnityEngine
         RightShift = 303,
         LeftShift = 304,
         RightControl = 305,
-        LeftControl = 306,
-        RightAlt = 307,
-        LeftAlt = 308,
-        Mouse0 = 323,
-        Mouse1 = 324,
-        Mouse2 = 325
+        LeftControl = 306
     }
 
     /// <summary>A seedable random generator (Random.InitState).</summary>

@@ -211,7 +211,8 @@ internal static class VanillaCatalog
         piece.m_resources = resources;
         go.AddComponent<WearNTear>();
         go.AddComponent<BoxCollider>();
-        NewChild(go, "model").AddComponent<MeshRenderer>();
+        // The model's renderer has its material slot, as the game's pieces have.
+        NewChild(go, "model").AddComponent<MeshRenderer>().sharedMaterials = new[] { new Material(Shader.Find("Standard")) { name = name } };
         return go;
     }
 

@@ -355,14 +355,13 @@ public class ZNetView : MonoBehaviour
         }
     }
 
+    /// <summary>Leaves the scene; the ZDO stays set, so the object's other OnDestroy calls can still write it.</summary>
     private void OnDestroy()
     {
         if (m_zdo != null && ZNetScene.instance != null)
         {
             ZNetScene.instance.RemoveInstance(m_zdo, this);
         }
-
-        m_zdo = null;
     }
 
     /// <summary>The prefab name of an instance: its name without the "(Clone)" suffixes.</summary>
@@ -431,12 +430,16 @@ public class ZNetView : MonoBehaviour
         m_functions[name] = (sender, args) => f(sender, (T)args[0], (U)args[1]);
     }
 
+    /// <summary>Goes to the ZDO's owner, as the game routes it.</summary>
     public void InvokeRPC(string method, params object[] parameters)
     {
-        InvokeRPC(Everybody, method, parameters);
+        InvokeRPC(m_zdo != null ? m_zdo.GetOwner() : Everybody, method, parameters);
     }
 
-    /// <summary>Every peer is this process, so the call reaches this view's handler at once.</summary>
+    /// <summary>
+    /// Every peer is this process, so the call reaches this view's handler at once, run as the target
+    /// peer (the local one for Everybody) with the caller's session id as the sender.
+    /// </summary>
     public void InvokeRPC(long targetID, string method, params object[] parameters)
     {
         if (m_zdo == null)
@@ -447,7 +450,16 @@ public class ZNetView : MonoBehaviour
 
         if (m_functions.TryGetValue(method, out Action<long, object[]> handler))
         {
-            handler(ZDOMan.GetSessionID(), parameters);
+            long sender = ZDOMan.GetSessionID();
+            ValheimHost.SessionID = targetID == Everybody ? sender : targetID;
+            try
+            {
+                handler(sender, parameters);
+            }
+            finally
+            {
+                ValheimHost.SessionID = sender;
+            }
         }
     }
 }

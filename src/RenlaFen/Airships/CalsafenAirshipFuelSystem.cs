@@ -50,6 +50,8 @@ namespace RenlaFen.Airships
             _nview = GetComponent<ZNetView>();
             if (_pilot == null)
                 _pilot = GetComponent<CalsafenAirshipControlsPilot>();
+            if (_config == null)
+                _config = CalsafenAirshipRuntimeBootstrap.s_config;
             // Awake runs before Configure can be called on a freshly added component, so a default
             // is filled in here and Configure may replace it later.
             EnsureCapacity();

@@ -127,7 +127,7 @@ namespace RenlaFen.Airships
 
     public sealed class CalsafenAirshipRuntimeBootstrap : MonoBehaviour
     {
-        private static CalsafenAirshipConfigHolder s_config;
+        internal static CalsafenAirshipConfigHolder s_config;
 
         private CalsafenAirshipConfigHolder _config;
         private CalsafenAirshipControlsPilot _pilot;

@@ -170,10 +170,12 @@ public class ShoulderParrot : MonoBehaviour
       if (!hasZInput)
       {
         // Every parrot runs this input code, but the press acts on the closest callable parrot
-        // rather than this one. The shared frame stamp keeps one press from being handled once per
-        // parrot.
-        if (buttonPressed && Time.frameCount != s_lastKeyFrame)
+        // rather than this one. The shared frame stamp, set here by the first parrot to see the
+        // press, keeps one press from being handled once per parrot; a press while a parrot is
+        // perched belongs to its dismount.
+        if (buttonPressed && Time.frameCount != s_lastKeyFrame && MountedParrot == null)
         {
+          s_lastKeyFrame = Time.frameCount;
           m_keyState = KeyState.Pressed;
           m_keyDownTime = Time.time;
         }
