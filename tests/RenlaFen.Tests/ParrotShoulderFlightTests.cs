@@ -67,8 +67,7 @@ public sealed class ParrotShoulderFlightTests : IDisposable
 
     private static ZDO Zdo(GameObject parrot) => parrot.GetComponent<ZNetView>().GetZDO();
 
-    /// <summary>The hud shows the word's text, or its bare key (the plug-in's own table strips the "$" of the words it lacks).</summary>
-    private static bool Said(string token, string prefix = "") => MessageHud.instance.m_messages.Any(message => message == prefix + Localization.instance.Localize(token) || message == prefix + token.Substring(1));
+    private static bool Said(string message) => MessageHud.instance.m_messages.Contains(message);
 
     private Vector3 ChestPerch()
     {
@@ -133,7 +132,7 @@ public sealed class ParrotShoulderFlightTests : IDisposable
     {
         GameObject called = Parrot(new Vector3(0f, 0f, 30f), grounded: false);
         Press(KeyCode.G);
-        Assert.True(Said("$parrot_whistle"));
+        Assert.True(Said("You whistle for your parrot"));
         Assert.Equal("Landing", State(called));
         EngineHost.RunSeconds(8f);
         Assert.Equal("Grounded", State(called));
@@ -145,19 +144,20 @@ public sealed class ParrotShoulderFlightTests : IDisposable
         GameObject summoned = Parrot(new Vector3(0f, 0f, 30f), grounded: false);
         EngineHost.PressKey(KeyCode.G);
         EngineHost.RunSeconds(0.5f);
-        Assert.True(Said("$parrot_call_shoulder"));
+        Assert.True(Said("You call your parrot to your shoulder"));
         Assert.False(OnShoulder(summoned));
         EngineHost.ReleaseKey(KeyCode.G);
         EngineHost.RunSeconds(6f);
 
         Assert.True(OnShoulder(summoned));
-        Assert.True(Said("$parrot_perched"));
-        Assert.False(Said("$parrot_whistle"));
+        Assert.True(Said("Parrot perched on shoulder"));
+        Assert.False(Said("You whistle for your parrot"));
     }
 
     [Fact]
     public void OnePressActsOnceAmongSeveralParrotsAndASummonYieldsToATakenShoulder()
     {
+        // The called parrot and the first near one run before the closest (perched) one each frame, the third after it.
         GameObject summoned = Parrot(new Vector3(0f, 0f, 30f), grounded: false);
         Press(KeyCode.G, 0.5f);
         GameObject[] near = { Parrot(new Vector3(2.8f, 0f, 0f)), Parrot(new Vector3(-2f, 0f, 0f)), Parrot(new Vector3(0f, 0f, -2.5f)) };
@@ -183,6 +183,7 @@ public sealed class ParrotShoulderFlightTests : IDisposable
     {
         GameObject parrot = Parrot(new Vector3(2.8f, 0f, 0f));
         ShoulderParrot shoulder = parrot.GetComponent<ShoulderParrot>();
+        // Each frame with the timer run out is one attempt (every 45 to 67.5 s in play) at 25%.
         for (int i = 0; i < 100; i++)
         {
             WorldFixture.SetField(shoulder, "m_autoMountTimer", 0f);
@@ -199,7 +200,7 @@ public sealed class ParrotShoulderFlightTests : IDisposable
         }
 
         Assert.True(shoulder.IsOnShoulder);
-        Assert.True(Said("$parrot_perched", "[G] "));
+        Assert.True(Said("[G] Parrot perched on shoulder"));
     }
 
     [Fact]
@@ -291,6 +292,7 @@ public sealed class ParrotShoulderFlightTests : IDisposable
         long owner = _session + 1;
         Zdo(parrot).SetOwner(owner);
 
+        // The parrot's owner is another peer; a stranger's command is dropped there, ours (we own the followed player) is obeyed.
         ValheimHost.SessionID = _session + 2;
         flight.CommandTakeoff();
         ValheimHost.SessionID = _session;
