@@ -58,12 +58,6 @@ namespace Jotunn.Managers
             }
         }
 
-        /// <summary>The path indexed under this file name and extension (without dot), or null.</summary>
-        public string GetAssetPath(string name, string extension)
-        {
-            return _paths.TryGetValue(name + "." + extension, out string path) ? path : null;
-        }
-
         /// <summary>
         /// Asked about two different paths of one extension (without dot) that share a file name: true
         /// lets the clash pass silently. Its own answer: only paths that differ in case alone.

@@ -60,12 +60,6 @@ namespace UnityEngine
         internal static Vector3 Min(Vector3 a, Vector3 b) => new Vector3(Math.Min(a.x, b.x), Math.Min(a.y, b.y), Math.Min(a.z, b.z));
         internal static Vector3 Max(Vector3 a, Vector3 b) => new Vector3(Math.Max(a.x, b.x), Math.Max(a.y, b.y), Math.Max(a.z, b.z));
 
-        public static Vector3 ClampMagnitude(Vector3 vector, float maxLength)
-        {
-            float m = vector.magnitude;
-            return m > maxLength && m > 0f ? vector * (maxLength / m) : vector;
-        }
-
         public static Vector3 Lerp(Vector3 a, Vector3 b, float t)
         {
             t = Mathf.Clamp01(t);

@@ -268,14 +268,6 @@ namespace UnityEngine
             m_pixels = new Color32[width * height];
         }
 
-        public bool isReadable => m_readable;
-
-        public Color32[] GetPixels32()
-        {
-            EnsureReadable();
-            return (Color32[])m_pixels.Clone();
-        }
-
         public void SetPixels32(Color32[] colors)
         {
             EnsureReadable();

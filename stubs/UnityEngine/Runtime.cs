@@ -28,15 +28,11 @@ namespace UnityEngine
     {
         private static readonly HashSet<KeyCode> s_held = new HashSet<KeyCode>();
         private static readonly HashSet<KeyCode> s_down = new HashSet<KeyCode>();
-        private static readonly HashSet<KeyCode> s_up = new HashSet<KeyCode>();
 
         public static bool GetKey(KeyCode key) => s_held.Contains(key);
 
         /// <summary>True only during the frame in which the key was pressed.</summary>
         public static bool GetKeyDown(KeyCode key) => s_down.Contains(key);
-
-        /// <summary>True only during the frame in which the key was released.</summary>
-        public static bool GetKeyUp(KeyCode key) => s_up.Contains(key);
 
         internal static void Press(KeyCode key)
         {
@@ -48,10 +44,7 @@ namespace UnityEngine
 
         internal static void Release(KeyCode key)
         {
-            if (s_held.Remove(key))
-            {
-                s_up.Add(key);
-            }
+            s_held.Remove(key);
         }
 
         internal static void ReleaseAll()
@@ -65,7 +58,6 @@ namespace UnityEngine
         internal static void EndFrame()
         {
             s_down.Clear();
-            s_up.Clear();
         }
     }
 

@@ -26,13 +26,8 @@ public class Character : MonoBehaviour
     public float m_flyTurnSpeed = 12f;
     public float m_acceleration = 1f;
     public float m_jumpForce = 8f;
-    public float m_health = 10f;
     public EffectList m_hitEffects = new EffectList();
     public EffectList m_deathEffects = new EffectList();
-
-    /// <summary>Called once when the character dies (CharacterDrop listens here).</summary>
-    [NonSerialized]
-    public Action m_onDeath;
 
     protected ZNetView m_nview;
     protected Rigidbody m_body;
@@ -41,8 +36,6 @@ public class Character : MonoBehaviour
 
     private int m_level = 1;
     private bool m_tamed;
-    private float m_localHealth;
-    private bool m_dead;
     private bool m_attached;
     private Transform m_attachPoint;
     private Vector3 m_detachOffset;
@@ -52,7 +45,6 @@ public class Character : MonoBehaviour
     {
         m_nview = GetComponent<ZNetView>();
         m_body = GetComponent<Rigidbody>();
-        m_localHealth = m_health;
         s_characters.Add(this);
         if (m_nview != null)
         {
@@ -82,7 +74,7 @@ public class Character : MonoBehaviour
             return;
         }
 
-        if (m_dead || (m_nview != null && (!m_nview.IsValid() || !m_nview.IsOwner())))
+        if ((m_nview != null && (!m_nview.IsValid() || !m_nview.IsOwner())))
         {
             return;
         }
@@ -208,51 +200,10 @@ public class Character : MonoBehaviour
         m_nview.GetZDO().Set("tamed", tamed);
     }
 
-    public float GetHealth()
-    {
-        return m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetFloat("health", m_localHealth) : m_localHealth;
-    }
-
-    /// <summary>Sets the health (ZDO "health"); at 0 or below the character dies.</summary>
-    public void SetHealth(float health)
-    {
-        m_localHealth = health;
-        if (m_nview != null && m_nview.IsValid())
-        {
-            m_nview.GetZDO().Set("health", health);
-        }
-
-        if (health <= 0f && !m_dead)
-        {
-            OnDeath();
-        }
-    }
-
+    /// <summary>Combat is not rebuilt: a character is dead once its ZDO's "health" is 0 or less.</summary>
     public bool IsDead()
     {
-        return m_dead || GetHealth() <= 0f;
-    }
-
-    /// <summary>Death effects and drops; a creature's object goes away, a player's stays (dead).</summary>
-    private void OnDeath()
-    {
-        m_dead = true;
-        m_deathEffects.Create(transform.position, transform.rotation);
-        m_onDeath?.Invoke();
-        if (this is Player)
-        {
-            return;
-        }
-
-        if (m_nview != null && m_nview.IsValid())
-        {
-            m_nview.ClaimOwnership();
-            m_nview.Destroy();
-        }
-        else
-        {
-            UnityEngine.Object.Destroy(gameObject);
-        }
+        return m_nview != null && m_nview.IsValid() && m_nview.GetZDO().GetFloat("health", 1f) <= 0f;
     }
 
     /// <summary>Sits the character on the attach point: it moves with the point each step until AttachStop.</summary>

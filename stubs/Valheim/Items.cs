@@ -173,20 +173,6 @@ public class Inventory
         return true;
     }
 
-    /// <summary>How many items with this shared name (e.g. "$item_coins") the inventory holds.</summary>
-    public int CountItems(string name)
-    {
-        int count = 0;
-        foreach (ItemDrop.ItemData item in m_inventory)
-        {
-            if (item.m_shared.m_name == name)
-            {
-                count += item.m_stack;
-            }
-        }
-
-        return count;
-    }
 }
 
 /// <summary>How to craft an item: its amount, station and costs.</summary>

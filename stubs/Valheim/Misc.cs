@@ -63,41 +63,10 @@ public class CharacterDrop : MonoBehaviour
 
     public List<Drop> m_drops = new List<Drop>();
 
-    private Character m_character;
-
-    /// <summary>Listens for the creature's death.</summary>
+    /// <summary>Drops are not rebuilt (combat isn't); the list is what the prefab carries.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void Start()
     {
-        m_character = GetComponent<Character>();
-        if (m_character != null)
-        {
-            m_character.m_onDeath += OnDeath;
-        }
-    }
-
-    /// <summary>Each drop, by its chance: between min and max of its prefab (times the level when m_levelMultiplier).</summary>
-    private void OnDeath()
-    {
-        Vector3 position = transform.position + Vector3.up * 0.5f;
-        foreach (Drop drop in m_drops)
-        {
-            if (drop == null || drop.m_prefab == null || UnityEngine.Random.value > drop.m_chance)
-            {
-                continue;
-            }
-
-            int amount = UnityEngine.Random.Range(drop.m_amountMin, drop.m_amountMax + 1);
-            if (drop.m_levelMultiplier)
-            {
-                amount *= Mathf.Max(1, m_character.GetLevel());
-            }
-
-            for (int i = 0; i < amount; i++)
-            {
-                UnityEngine.Object.Instantiate(drop.m_prefab, position + new Vector3(UnityEngine.Random.Range(-0.5f, 0.5f), 0f, UnityEngine.Random.Range(-0.5f, 0.5f)), Quaternion.identity);
-            }
-        }
     }
 }
 

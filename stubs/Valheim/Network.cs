@@ -187,16 +187,6 @@ public class ZDO
         return m_values.TryGetValue(name, out object value) && value is string s ? s : defaultValue;
     }
 
-    public Vector3 GetVec3(string name, Vector3 defaultValue)
-    {
-        return m_values.TryGetValue(name, out object value) && value is Vector3 v ? v : defaultValue;
-    }
-
-    public Quaternion GetQuaternion(string name, Quaternion defaultValue)
-    {
-        return m_values.TryGetValue(name, out object value) && value is Quaternion q ? q : defaultValue;
-    }
-
     public ZDOID GetZDOID(string name)
     {
         return m_values.TryGetValue(name, out object value) && value is ZDOID id ? id : ZDOID.None;

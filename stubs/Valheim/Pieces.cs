@@ -69,10 +69,6 @@ public class Piece : MonoBehaviour
         }
     }
 
-    public long GetCreator()
-    {
-        return m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetLong("creator", 0L) : 0L;
-    }
 }
 
 /// <summary>The pieces a tool (the Hammer) can build, with its category tabs.</summary>
