@@ -18,6 +18,13 @@ BepInEx.Logging.Logger.LogEvent += (level, source, message) =>
         log.Add($"[{level}] {message}");
     }
 };
+Application.logMessageReceived += (message, _, type) =>
+{
+    if (message.StartsWith("[Calsafen", StringComparison.Ordinal))
+    {
+        log.Add($"[{type}] {message}");
+    }
+};
 
 Chainloader.LoadPlugins(configDirectory, typeof(Jotunn.Main).Assembly, typeof(RenlaFen.RenlaFenPlugin).Assembly);
 ValheimHost.StartMainMenu();

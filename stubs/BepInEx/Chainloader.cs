@@ -20,7 +20,7 @@ namespace BepInEx.Bootstrap
         /// <summary>Loaded plug-ins by GUID (and, during its load, the one being constructed).</summary>
         public static Dictionary<string, PluginInfo> PluginInfos { get; } = new Dictionary<string, PluginInfo>();
 
-        public static GameObject ManagerObject { get; private set; }
+        private static GameObject ManagerObject;
 
         /// <summary>
         /// Sets the config folder, then adds each plug-in component (its Awake runs) in dependency
@@ -107,7 +107,7 @@ namespace BepInEx.Bootstrap
             }
 
             string missing = dependencies
-                .Where(d => (d.Flags & DependencyFlags.HardDependency) != 0 && !PluginInfos.ContainsKey(d.DependencyGUID))
+                .Where(d => !PluginInfos.ContainsKey(d.DependencyGUID))
                 .Select(d => d.DependencyGUID)
                 .FirstOrDefault();
             if (missing != null)

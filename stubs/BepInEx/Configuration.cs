@@ -19,12 +19,7 @@ namespace BepInEx.Configuration
         private readonly Dictionary<(string Section, string Key), string> _orphans = new Dictionary<(string, string), string>();
         private readonly BepInPlugin _owner;
 
-        public ConfigFile(string configPath, bool saveOnInit)
-            : this(configPath, saveOnInit, null)
-        {
-        }
-
-        internal ConfigFile(string configPath, bool saveOnInit, BepInPlugin owner)
+        internal ConfigFile(string configPath, BepInPlugin owner)
         {
             ConfigFilePath = Path.GetFullPath(configPath);
             _owner = owner;
@@ -32,13 +27,9 @@ namespace BepInEx.Configuration
             {
                 Load();
             }
-            else if (saveOnInit)
-            {
-                Save();
-            }
         }
 
-        public string ConfigFilePath { get; }
+        private string ConfigFilePath { get; }
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
         {
@@ -75,12 +66,9 @@ namespace BepInEx.Configuration
             lock (_entries)
             {
                 StringBuilder text = new StringBuilder();
-                if (_owner != null)
-                {
-                    text.AppendLine($"## Settings file was created by plugin {_owner.Name} v{_owner.Version}");
-                    text.AppendLine($"## Plugin GUID: {_owner.GUID}");
-                    text.AppendLine();
-                }
+                text.AppendLine($"## Settings file was created by plugin {_owner.Name} v{_owner.Version}");
+                text.AppendLine($"## Plugin GUID: {_owner.GUID}");
+                text.AppendLine();
                 IEnumerable<string> sections = _entries.Keys.Select(k => k.Section).Concat(_orphans.Keys.Select(k => k.Section)).Distinct().OrderBy(s => s, StringComparer.Ordinal);
                 foreach (string section in sections)
                 {
@@ -174,7 +162,7 @@ namespace BepInEx.Configuration
             _value = Clamp(defaultValue);
         }
 
-        public T DefaultValue { get; }
+        private T DefaultValue { get; }
 
         /// <summary>Setting clamps to the acceptable values and saves the file when it changes.</summary>
         public T Value

@@ -5,10 +5,8 @@ namespace BepInEx.Logging
 {
     public enum LogLevel
     {
-        Fatal,
         Error,
         Warning,
-        Message,
         Info,
         Debug
     }

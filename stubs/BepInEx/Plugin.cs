@@ -24,7 +24,7 @@ namespace BepInEx
                 : new PluginInfo(metadata);
             Info.Instance = this;
             Logger = new ManualLogSource(metadata.Name);
-            Config = new ConfigFile(Path.Combine(Paths.ConfigPath, metadata.GUID + ".cfg"), false, metadata);
+            Config = new ConfigFile(Path.Combine(Paths.ConfigPath, metadata.GUID + ".cfg"), metadata);
         }
 
         public PluginInfo Info { get; }
@@ -63,25 +63,16 @@ namespace BepInEx
         public Version Version { get; }
     }
 
-    [Flags]
-    public enum DependencyFlags
-    {
-        HardDependency = 1,
-        SoftDependency = 2
-    }
-
+    /// <summary>A hard dependency: the plug-in is not loaded without it.</summary>
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public class BepInDependency : Attribute
     {
-        public BepInDependency(string DependencyGUID, DependencyFlags Flags = DependencyFlags.HardDependency)
+        public BepInDependency(string DependencyGUID)
         {
             this.DependencyGUID = DependencyGUID;
-            this.Flags = Flags;
         }
 
         public string DependencyGUID { get; }
-
-        public DependencyFlags Flags { get; }
     }
 
     public static class Paths

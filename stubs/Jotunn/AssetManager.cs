@@ -17,17 +17,12 @@ namespace Jotunn.Managers
     {
         private static AssetManager _instance;
         private readonly Dictionary<string, string> _paths = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-        private readonly HashSet<AssetBundle> _indexedBundles = new HashSet<AssetBundle>();
 
         public static AssetManager Instance => _instance ?? (_instance = new AssetManager());
 
-        /// <summary>Indexes every asset path of the bundle (once per bundle).</summary>
+        /// <summary>Indexes every asset path of the bundle (a path indexed before is passed over).</summary>
         public void IndexBundle(AssetBundle bundle)
         {
-            if (bundle == null || !_indexedBundles.Add(bundle))
-            {
-                return;
-            }
             foreach (string path in bundle.GetAllAssetNames())
             {
                 IndexAssetPath(path);

@@ -57,7 +57,7 @@ namespace Jotunn.Configs
     /// <summary>One cost line: an item prefab name and amounts; resolved to an ItemDrop when applied.</summary>
     public class RequirementConfig
     {
-        public RequirementConfig(string item = "", int amount = 1, int amountPerLevel = 0, bool recover = false)
+        public RequirementConfig(string item, int amount, int amountPerLevel, bool recover)
         {
             Item = item;
             Amount = amount;
@@ -65,12 +65,12 @@ namespace Jotunn.Configs
             Recover = recover;
         }
 
-        public string Item { get; set; }
+        public string Item { get; }
 
-        public int Amount { get; set; }
+        public int Amount { get; }
 
-        public int AmountPerLevel { get; set; }
+        public int AmountPerLevel { get; }
 
-        public bool Recover { get; set; }
+        public bool Recover { get; }
     }
 }

@@ -39,9 +39,9 @@ namespace Jotunn.Entities
             }
         }
 
-        public GameObject PiecePrefab { get; set; }
+        public GameObject PiecePrefab { get; }
 
-        public Piece Piece { get; set; }
+        public Piece Piece { get; }
 
         public string PieceTable { get; set; }
 
@@ -93,7 +93,7 @@ namespace Jotunn.Entities
                 recipe.m_amount = config.Amount;
                 recipe.m_enabled = config.Enabled;
                 recipe.m_minStationLevel = config.MinStationLevel;
-                Recipe = new CustomRecipe(recipe, fixReference, true)
+                Recipe = new CustomRecipe(recipe)
                 {
                     CraftingStation = config.CraftingStation,
                     Requirements = config.Requirements
@@ -101,26 +101,26 @@ namespace Jotunn.Entities
             }
         }
 
-        public GameObject ItemPrefab { get; set; }
+        public GameObject ItemPrefab { get; }
 
-        public ItemDrop ItemDrop { get; set; }
+        public ItemDrop ItemDrop { get; }
 
         /// <summary>Null when no config was given.</summary>
-        public CustomRecipe Recipe { get; set; }
+        public CustomRecipe Recipe { get; }
     }
 
     /// <summary>
-    /// A recipe kept by ItemManager. When made for a CustomItem it also keeps the station name and
-    /// requirement configs that are resolved against ObjectDB; otherwise the recipe is used as is.
+    /// A CustomItem's recipe, kept by ItemManager with the station name and requirement configs
+    /// that are resolved against ObjectDB.
     /// </summary>
     public class CustomRecipe
     {
-        public CustomRecipe(Recipe recipe, bool fixReference, bool fixRequirementReferences)
+        internal CustomRecipe(Recipe recipe)
         {
             Recipe = recipe;
         }
 
-        public Recipe Recipe { get; set; }
+        public Recipe Recipe { get; }
 
         internal string CraftingStation { get; set; }
 
@@ -158,6 +158,6 @@ namespace Jotunn.Entities
             }
         }
 
-        public GameObject Prefab { get; set; }
+        public GameObject Prefab { get; }
     }
 }

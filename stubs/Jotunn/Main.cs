@@ -55,7 +55,6 @@ namespace Jotunn
             GameData.Reset();
             ItemManager.Instance.ApplyTo(__instance);
             PieceManager.Instance.ApplyTo(__instance);
-            ItemManager.RaiseItemsRegistered();
         }
     }
 

@@ -153,9 +153,6 @@ namespace Jotunn.Managers
         /// <summary>Raised after the items went into the main menu's ObjectDB (once per menu ObjectDB).</summary>
         public static event Action OnItemsRegisteredFejd;
 
-        /// <summary>Raised after the items went into a waking ObjectDB.</summary>
-        public static event Action OnItemsRegistered;
-
         public bool AddItem(CustomItem customItem)
         {
             if (customItem == null || customItem.ItemPrefab == null || customItem.ItemDrop == null)
@@ -174,7 +171,7 @@ namespace Jotunn.Managers
                 return false;
             }
             _items.Add(customItem);
-            if (customItem.Recipe != null && customItem.Recipe.Recipe != null)
+            if (customItem.Recipe != null)
             {
                 _recipes.Add(customItem.Recipe);
             }
@@ -225,15 +222,11 @@ namespace Jotunn.Managers
             }
             if (itemsAdded)
             {
-                GameData.UpdateItemLookup(db);
+                db.UpdateRegisters();
             }
             foreach (CustomRecipe custom in _recipes)
             {
                 Recipe recipe = custom.Recipe;
-                if (recipe == null)
-                {
-                    continue;
-                }
                 if (custom.Requirements != null)
                 {
                     recipe.m_resources = GameData.ResolveRequirements(db, custom.Requirements, recipe.name);
@@ -244,11 +237,6 @@ namespace Jotunn.Managers
                     db.m_recipes.Add(recipe);
                 }
             }
-        }
-
-        internal static void RaiseItemsRegistered()
-        {
-            Events.Raise(OnItemsRegistered, nameof(OnItemsRegistered));
         }
 
         internal static void RaiseItemsRegisteredFejd()
@@ -270,10 +258,9 @@ namespace Jotunn.Managers
                 {
                     db.m_items.Remove(item.ItemPrefab);
                 }
-                GameData.UpdateItemLookup(db);
+                db.UpdateRegisters();
             }
             _instance = null;
-            OnItemsRegistered = null;
             OnItemsRegisteredFejd = null;
         }
     }
@@ -524,10 +511,7 @@ namespace Jotunn.Managers
             {
                 known[StripToken(word.Key)] = word.Value;
             }
-            if (Localization.instance != null)
-            {
-                PassOn(Localization.instance, Localization.instance.GetSelectedLanguage());
-            }
+            PassOn(Localization.instance, Localization.instance.GetSelectedLanguage());
         }
 
         internal void PassOn(Localization localization, string language)
@@ -574,11 +558,6 @@ namespace Jotunn.Managers
         internal static bool IsReady(ObjectDB db)
         {
             return db != null && db.m_items.Count > 0;
-        }
-
-        internal static void UpdateItemLookup(ObjectDB db)
-        {
-            db.UpdateRegisters();
         }
 
         internal static Piece.Requirement[] ResolveRequirements(ObjectDB db, RequirementConfig[] requirements, string owner)

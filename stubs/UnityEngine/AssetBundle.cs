@@ -100,19 +100,7 @@ namespace UnityEngine
                 case ".anim":
                     return new AnimationClip { name = name };
                 case ".wav":
-                case ".ogg":
-                case ".mp3":
                     return new AudioClip { name = name };
-                case ".mat":
-                    return new Material(Shader.Find("Standard")) { name = name };
-                case ".png":
-                case ".jpg":
-                case ".tga":
-                    return new Texture2D(1, 1) { name = name };
-                case ".mesh":
-                case ".fbx":
-                case ".obj":
-                    return new Mesh { name = name };
                 default:
                     return new Object { name = name };
             }

@@ -26,8 +26,6 @@ namespace UnityEngine
 
         public T GetComponent<T>() => m_gameObject.GetComponent<T>();
 
-        public Component GetComponent(Type type) => m_gameObject.GetComponent(type);
-
         public T[] GetComponents<T>() => m_gameObject.GetComponents<T>();
 
         public T GetComponentInChildren<T>() => m_gameObject.GetComponentInChildren<T>(false);
@@ -100,7 +98,7 @@ namespace UnityEngine
             return coroutine;
         }
 
-        public void StopAllCoroutines()
+        internal void StopAllCoroutines()
         {
             foreach (Coroutine coroutine in m_coroutines.ToArray())
             {
@@ -109,12 +107,8 @@ namespace UnityEngine
         }
     }
 
-    public class YieldInstruction
-    {
-    }
-
     /// <summary>Resumes the coroutine once this much game time (Time.time) has passed.</summary>
-    public sealed class WaitForSeconds : YieldInstruction
+    public sealed class WaitForSeconds
     {
         internal readonly float m_Seconds;
 
@@ -124,42 +118,22 @@ namespace UnityEngine
         }
     }
 
-    /// <summary>
-    /// A running coroutine. yield return null waits for the next frame, WaitForSeconds for game time,
-    /// a nested IEnumerator runs inside, a Coroutine is waited for.
-    /// </summary>
-    public sealed class Coroutine : YieldInstruction
+    /// <summary>A running coroutine. yield return null waits for the next frame, WaitForSeconds for game time.</summary>
+    public sealed class Coroutine
     {
         internal readonly MonoBehaviour m_owner;
-        private readonly Stack<IEnumerator> m_stack = new Stack<IEnumerator>();
+        private readonly IEnumerator m_routine;
         internal bool m_done;
         private int m_resumeFrame;
         private float m_resumeTime = -1f;
-        private Coroutine m_waitFor;
 
         internal Coroutine(MonoBehaviour owner, IEnumerator routine)
         {
             m_owner = owner;
-            m_stack.Push(routine);
+            m_routine = routine;
         }
 
-        internal bool Due
-        {
-            get
-            {
-                if (m_waitFor != null)
-                {
-                    return m_waitFor.m_done;
-                }
-
-                if (m_resumeTime >= 0f)
-                {
-                    return Time.time >= m_resumeTime;
-                }
-
-                return Time.frameCount >= m_resumeFrame;
-            }
-        }
+        internal bool Due => m_resumeTime >= 0f ? Time.time >= m_resumeTime : Time.frameCount >= m_resumeFrame;
 
         internal void Stop()
         {
@@ -171,56 +145,35 @@ namespace UnityEngine
         /// <summary>Runs the routine up to its next yield.</summary>
         internal void Step()
         {
-            m_waitFor = null;
             m_resumeTime = -1f;
-            while (!m_done)
+            bool moved;
+            try
             {
-                IEnumerator top = m_stack.Peek();
-                bool moved;
-                try
-                {
-                    moved = top.MoveNext();
-                }
-                catch (Exception e)
-                {
-                    Debug.LogException(e);
-                    Stop();
-                    return;
-                }
+                moved = m_routine.MoveNext();
+            }
+            catch (Exception e)
+            {
+                Debug.LogException(e);
+                Stop();
+                return;
+            }
 
-                if (m_done)
-                {
-                    return;
-                }
+            if (m_done)
+            {
+                return;
+            }
 
-                if (!moved)
-                {
-                    m_stack.Pop();
-                    if (m_stack.Count == 0)
-                    {
-                        Stop();
-                        return;
-                    }
-
-                    continue;
-                }
-
-                object yielded = top.Current;
-                switch (yielded)
-                {
-                    case WaitForSeconds wait:
-                        m_resumeTime = Time.time + wait.m_Seconds;
-                        return;
-                    case Coroutine other:
-                        m_waitFor = other;
-                        return;
-                    case IEnumerator nested:
-                        m_stack.Push(nested);
-                        continue;
-                    default:
-                        m_resumeFrame = Time.frameCount + 1;
-                        return;
-                }
+            if (!moved)
+            {
+                Stop();
+            }
+            else if (m_routine.Current is WaitForSeconds wait)
+            {
+                m_resumeTime = Time.time + wait.m_Seconds;
+            }
+            else
+            {
+                m_resumeFrame = Time.frameCount + 1;
             }
         }
     }

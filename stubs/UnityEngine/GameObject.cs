@@ -8,12 +8,7 @@ namespace UnityEngine
 {
     public enum PrimitiveType
     {
-        Sphere = 0,
-        Capsule = 1,
-        Cylinder = 2,
-        Cube = 3,
-        Plane = 4,
-        Quad = 5
+        Cube = 3
     }
 
     public sealed class GameObject : Object
@@ -30,14 +25,6 @@ namespace UnityEngine
 
         public GameObject(string name) : this(name, false)
         {
-        }
-
-        public GameObject(string name, params Type[] components) : this(name, false)
-        {
-            foreach (Type type in components)
-            {
-                AddComponent(type);
-            }
         }
 
         internal GameObject(string name, bool asset)
@@ -104,19 +91,7 @@ namespace UnityEngine
             GameObject go = new GameObject(type.ToString());
             MeshRenderer renderer = go.AddComponent<MeshRenderer>();
             renderer.m_materials = new[] { Material.Default };
-            switch (type)
-            {
-                case PrimitiveType.Sphere:
-                    go.AddComponent<SphereCollider>();
-                    break;
-                case PrimitiveType.Capsule:
-                    go.AddComponent<CapsuleCollider>();
-                    break;
-                default:
-                    go.AddComponent<BoxCollider>();
-                    break;
-            }
-
+            go.AddComponent<BoxCollider>();
             return go;
         }
 
@@ -156,12 +131,10 @@ namespace UnityEngine
         {
             foreach (RequireComponent requirement in componentType.GetCustomAttributes(typeof(RequireComponent), true))
             {
-                foreach (Type required in requirement.Types)
+                Type required = requirement.m_Type0;
+                if (!required.IsAbstract && GetComponent(required) == null)
                 {
-                    if (!required.IsAbstract && GetComponent(required) == null)
-                    {
-                        AddComponentSilently(required);
-                    }
+                    AddComponentSilently(required);
                 }
             }
 

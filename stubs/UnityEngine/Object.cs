@@ -8,8 +8,7 @@ namespace UnityEngine
 {
     public enum FindObjectsSortMode
     {
-        None = 0,
-        InstanceID = 1
+        None = 0
     }
 
     public class Object
@@ -120,11 +119,6 @@ namespace UnityEngine
                 }
             }
 
-            if (sortMode == FindObjectsSortMode.InstanceID)
-            {
-                return found.OrderBy(o => o.m_instanceId).ToArray();
-            }
-
             return found.ToArray();
         }
     }
@@ -140,6 +134,7 @@ namespace UnityEngine
     public sealed class RequireComponent : Attribute
     {
         public Type m_Type0;
+        /// <summary>Read by the plug-in; always null here, as only the one-type constructor is used.</summary>
         public Type m_Type1;
         public Type m_Type2;
 
@@ -147,21 +142,6 @@ namespace UnityEngine
         {
             m_Type0 = requiredComponent;
         }
-
-        public RequireComponent(Type requiredComponent, Type requiredComponent2)
-        {
-            m_Type0 = requiredComponent;
-            m_Type1 = requiredComponent2;
-        }
-
-        public RequireComponent(Type requiredComponent, Type requiredComponent2, Type requiredComponent3)
-        {
-            m_Type0 = requiredComponent;
-            m_Type1 = requiredComponent2;
-            m_Type2 = requiredComponent3;
-        }
-
-        internal IEnumerable<Type> Types => new[] { m_Type0, m_Type1, m_Type2 }.Where(t => t != null);
     }
 
     public class ScriptableObject : Object

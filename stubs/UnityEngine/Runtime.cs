@@ -148,7 +148,6 @@ namespace UnityEngine
     public enum LogType
     {
         Error = 0,
-        Assert = 1,
         Warning = 2,
         Log = 3,
         Exception = 4
@@ -173,7 +172,7 @@ namespace UnityEngine
 
         public static void LogError(object message) => Write("Error", message?.ToString() ?? "Null", string.Empty, LogType.Error);
 
-        public static void LogException(Exception exception) => Write("Error", $"{exception.GetType().FullName}: {exception.Message}", exception.StackTrace ?? string.Empty, LogType.Exception);
+        internal static void LogException(Exception exception) => Write("Error", $"{exception.GetType().FullName}: {exception.Message}", exception.StackTrace ?? string.Empty, LogType.Exception);
 
         private static void Write(string level, string message, string stackTrace, LogType type)
         {

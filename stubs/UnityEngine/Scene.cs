@@ -240,15 +240,13 @@ namespace UnityEngine
 
                     foreach (RequireComponent requirement in other.GetType().GetCustomAttributes(typeof(RequireComponent), true))
                     {
-                        foreach (Type required in requirement.Types)
+                        Type required = requirement.m_Type0;
+                        bool needed = required.IsAssignableFrom(type)
+                            && !go.m_components.Any(c => !(c is null) && c != component && !c.m_destroyed && required.IsInstanceOfType(c));
+                        if (needed)
                         {
-                            bool needed = required.IsAssignableFrom(type)
-                                && !go.m_components.Any(c => !(c is null) && c != component && !c.m_destroyed && required.IsInstanceOfType(c));
-                            if (needed)
-                            {
-                                Debug.LogError($"Can't remove {type.Name} because {other.GetType().Name} (Script) depends on it");
-                                return;
-                            }
+                            Debug.LogError($"Can't remove {type.Name} because {other.GetType().Name} (Script) depends on it");
+                            return;
                         }
                     }
                 }

@@ -21,7 +21,6 @@ public class BaseAI : MonoBehaviour
     protected Character m_character;
     protected ZNetView m_nview;
 
-    private bool m_alerted;
     private float m_idleSoundTimer;
 
     protected virtual void Awake()
@@ -54,25 +53,10 @@ public class BaseAI : MonoBehaviour
         }
     }
 
+    /// <summary>The alert state (ZDO "alert"); nothing in the stand-in alerts a creature (no combat).</summary>
     public bool IsAlerted()
     {
-        return m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetBool("alert", m_alerted) : m_alerted;
-    }
-
-    /// <summary>Sets the alert state (ZDO "alert"); becoming alerted plays the alerted effects.</summary>
-    public void SetAlerted(bool alert)
-    {
-        bool was = IsAlerted();
-        m_alerted = alert;
-        if (m_nview != null && m_nview.IsValid())
-        {
-            m_nview.GetZDO().Set("alert", alert);
-        }
-
-        if (alert && !was)
-        {
-            m_alertedEffects.Create(transform.position, transform.rotation);
-        }
+        return m_nview != null && m_nview.IsValid() && m_nview.GetZDO().GetBool("alert");
     }
 }
 
@@ -231,7 +215,7 @@ public class MonsterAI : BaseAI
 /// A creature that can be tamed. State lives in the ZDO: "tamed" (on the Character), "TameTimeLeft"
 /// (seconds of taming left) and "TameLastFeeding" (game-time ticks of the last meal).
 /// </summary>
-public class Tameable : MonoBehaviour, Interactable, Hoverable
+public class Tameable : MonoBehaviour, Interactable
 {
     public float m_fedDuration = 30f;
     public float m_tamingTime = 1800f;
@@ -315,11 +299,6 @@ public class Tameable : MonoBehaviour, Interactable, Hoverable
         return true;
     }
 
-    public bool UseItem(Humanoid user, ItemDrop.ItemData item)
-    {
-        return false;
-    }
-
     /// <summary>Tames the creature (the owner's act): "tamed" set, taming time used up, tamed effect played.</summary>
     public void Tame()
     {
@@ -332,11 +311,6 @@ public class Tameable : MonoBehaviour, Interactable, Hoverable
         if (m_nview != null && m_nview.IsValid())
         {
             m_nview.GetZDO().Set("TameTimeLeft", 0f);
-        }
-
-        if (m_monsterAI != null)
-        {
-            m_monsterAI.SetAlerted(false);
         }
 
         m_tamedEffect.Create(transform.position, transform.rotation);

@@ -271,34 +271,8 @@ public class Humanoid : Character
         m_inventory = new Inventory(8, 4);
     }
 
-    protected override void Start()
-    {
-        base.Start();
-        if (!(this is Player))
-        {
-            GiveDefaultItems();
-        }
-    }
-
     public Inventory GetInventory()
     {
         return m_inventory;
-    }
-
-    /// <summary>Puts one of each default item into the (unsaved) inventory.</summary>
-    private void GiveDefaultItems()
-    {
-        if (m_defaultItems == null)
-        {
-            return;
-        }
-
-        foreach (GameObject item in m_defaultItems)
-        {
-            if (item != null)
-            {
-                m_inventory.AddItem(item, 1);
-            }
-        }
     }
 }

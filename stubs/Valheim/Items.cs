@@ -6,7 +6,7 @@ using System.Runtime.CompilerServices;
 using UnityEngine;
 
 /// <summary>An item lying in the world. Its stack is kept in the ZDO ("stack").</summary>
-public class ItemDrop : MonoBehaviour, Hoverable
+public class ItemDrop : MonoBehaviour
 {
     [Serializable]
     public class ItemData

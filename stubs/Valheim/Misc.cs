@@ -18,32 +18,16 @@ public class EffectList
 
     public EffectData[] m_effectPrefabs = new EffectData[0];
 
-    /// <summary>Instantiates each enabled prefab at the pose (under baseParent if given, scaled); returns them.</summary>
-    public GameObject[] Create(Vector3 basePos, Quaternion baseRot, Transform baseParent = null, float scale = 1f)
+    /// <summary>Instantiates each enabled prefab at the pose.</summary>
+    public void Create(Vector3 basePos, Quaternion baseRot)
     {
-        List<GameObject> created = new List<GameObject>();
         foreach (EffectData effect in m_effectPrefabs ?? new EffectData[0])
         {
-            if (effect == null || !effect.m_enabled || effect.m_prefab == null)
+            if (effect != null && effect.m_enabled && effect.m_prefab != null)
             {
-                continue;
+                UnityEngine.Object.Instantiate(effect.m_prefab, basePos, baseRot);
             }
-
-            GameObject go = UnityEngine.Object.Instantiate(effect.m_prefab, basePos, baseRot);
-            if (baseParent != null)
-            {
-                go.transform.SetParent(baseParent, true);
-            }
-
-            if (scale != 1f)
-            {
-                go.transform.localScale *= scale;
-            }
-
-            created.Add(go);
         }
-
-        return created.ToArray();
     }
 }
 

@@ -75,9 +75,7 @@ public class ZDO
     public enum ObjectType
     {
         Default,
-        Prioritized,
-        Solid,
-        Terrain
+        Solid
     }
 
     public ZDOID m_uid;
@@ -121,16 +119,6 @@ public class ZDO
         m_values[name] = value;
     }
 
-    public void Set(string name, Vector3 value)
-    {
-        m_values[name] = value;
-    }
-
-    public void Set(string name, Quaternion value)
-    {
-        m_values[name] = value;
-    }
-
     public void Set(string name, ZDOID value)
     {
         m_values[name] = value;
@@ -138,38 +126,12 @@ public class ZDO
 
     public bool GetBool(string name, bool defaultValue = false)
     {
-        if (m_values.TryGetValue(name, out object value))
-        {
-            if (value is bool b)
-            {
-                return b;
-            }
-
-            if (value is int i)
-            {
-                return i != 0;
-            }
-        }
-
-        return defaultValue;
+        return m_values.TryGetValue(name, out object value) && value is bool b ? b : defaultValue;
     }
 
     public int GetInt(string name, int defaultValue = 0)
     {
-        if (m_values.TryGetValue(name, out object value))
-        {
-            if (value is int i)
-            {
-                return i;
-            }
-
-            if (value is bool b)
-            {
-                return b ? 1 : 0;
-            }
-        }
-
-        return defaultValue;
+        return m_values.TryGetValue(name, out object value) && value is int i ? i : defaultValue;
     }
 
     public long GetLong(string name, long defaultValue = 0L)

@@ -103,24 +103,14 @@ public class Container : MonoBehaviour
     {
         m_inventory = new Inventory(m_width, m_height);
     }
-
-    public Inventory GetInventory()
-    {
-        return m_inventory;
-    }
 }
 
-/// <summary>
-/// A ward: while enabled (ZDO "enabled", default m_enabledByDefault) only its creator (ZDO "creator") and
-/// permitted players (ZDO "permitted" = count, "pu_id0".."pu_idN" = player ids) have access within m_radius.
-/// </summary>
+/// <summary>A ward: only its creator (ZDO "creator") has access within m_radius.</summary>
 public class PrivateArea : MonoBehaviour
 {
     private static readonly List<PrivateArea> s_allAreas = new List<PrivateArea>();
 
-    public string m_name = "Guard stone";
     public float m_radius = 10f;
-    public bool m_enabledByDefault = true;
 
     private ZNetView m_nview;
 
@@ -135,17 +125,12 @@ public class PrivateArea : MonoBehaviour
         s_allAreas.Remove(this);
     }
 
-    public bool IsEnabled()
-    {
-        return m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetBool("enabled", m_enabledByDefault) : m_enabledByDefault;
-    }
-
-    /// <summary>False when an enabled ward covering the point (horizontal distance) denies the local player.</summary>
-    public static bool CheckAccess(Vector3 point, float radius = 0f, bool flash = true, bool wardCheck = false)
+    /// <summary>False when a ward covering the point (horizontal distance) denies the local player.</summary>
+    public static bool CheckAccess(Vector3 point, float radius = 0f, bool flash = true)
     {
         foreach (PrivateArea area in s_allAreas)
         {
-            if (area != null && area.IsEnabled() && area.IsInside(point, radius) && !area.HaveLocalAccess())
+            if (area != null && area.IsInside(point, radius) && !area.HaveLocalAccess())
             {
                 return false;
             }
@@ -169,21 +154,6 @@ public class PrivateArea : MonoBehaviour
             return false;
         }
 
-        ZDO zdo = m_nview.GetZDO();
-        if (zdo.GetLong("creator", 0L) == playerID)
-        {
-            return true;
-        }
-
-        int permitted = zdo.GetInt("permitted", 0);
-        for (int i = 0; i < permitted; i++)
-        {
-            if (zdo.GetLong("pu_id" + i, 0L) == playerID)
-            {
-                return true;
-            }
-        }
-
-        return false;
+        return m_nview.GetZDO().GetLong("creator", 0L) == playerID;
     }
 }

@@ -11,9 +11,7 @@ public class Player : Humanoid
     private static readonly List<Player> s_players = new List<Player>();
 
     /// <summary>What the last SetControls call received (after any patch changed its arguments).</summary>
-    public Vector3 m_lastMoveDir;
-    public bool m_lastAttack, m_lastAttackHold, m_lastSecondaryAttack, m_lastSecondaryAttackHold, m_lastBlock, m_lastBlockHold;
-    public bool m_lastJump, m_lastCrouch, m_lastRun, m_lastAutoRun, m_lastDodge;
+    public bool m_lastAttack, m_lastAttackHold, m_lastSecondaryAttack, m_lastSecondaryAttackHold, m_lastJump, m_lastDodge;
 
     private Piece m_hoveringPiece;
     private IDoodadController m_doodadController;
@@ -87,7 +85,7 @@ public class Player : Humanoid
     {
         if (ReferenceEquals(this, m_localPlayer) && MessageHud.instance != null)
         {
-            MessageHud.instance.ShowMessage(type, msg, amount, icon);
+            MessageHud.instance.ShowMessage(type, msg);
         }
     }
 
@@ -136,17 +134,11 @@ public class Player : Humanoid
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void SetControls(Vector3 movedir, bool attack, bool attackHold, bool secondaryAttack, bool secondaryAttackHold, bool block, bool blockHold, bool jump, bool crouch, bool run, bool autoRun, bool dodge)
     {
-        m_lastMoveDir = movedir;
         m_lastAttack = attack;
         m_lastAttackHold = attackHold;
         m_lastSecondaryAttack = secondaryAttack;
         m_lastSecondaryAttackHold = secondaryAttackHold;
-        m_lastBlock = block;
-        m_lastBlockHold = blockHold;
         m_lastJump = jump;
-        m_lastCrouch = crouch;
-        m_lastRun = run;
-        m_lastAutoRun = autoRun;
         m_lastDodge = dodge;
 
         if (m_doodadController != null && !m_doodadController.IsValid())

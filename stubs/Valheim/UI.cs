@@ -9,7 +9,6 @@ public class MessageHud : MonoBehaviour
 {
     public enum MessageType
     {
-        TopLeft = 1,
         Center = 2
     }
 
@@ -30,10 +29,9 @@ public class MessageHud : MonoBehaviour
         }
     }
 
-    public void ShowMessage(MessageType type, string text, int amount = 0, Sprite icon = null)
+    public void ShowMessage(MessageType type, string text)
     {
-        string shown = Localization.instance.Localize(text);
-        m_messages.Add(amount > 0 ? shown + " x" + amount : shown);
+        m_messages.Add(Localization.instance.Localize(text));
     }
 }
 
@@ -44,10 +42,10 @@ public class Terminal : MonoBehaviour
 
     /// <summary>The game knows no commands of its own here; mods add theirs by patching this.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void TryRunCommand(string text, bool silentFail = false, bool skipAllowedCheck = false)
+    public void TryRunCommand(string text)
     {
         string[] words = (text ?? string.Empty).Trim().Split(' ');
-        if (words[0].Length == 0 || silentFail)
+        if (words[0].Length == 0)
         {
             return;
         }
