@@ -974,7 +974,7 @@ public sealed class RenlaFenPlugin : BaseUnityPlugin
     private static int ScaleAmount(int amount)
     {
         float multiplier = _recipeCostMultiplier?.Value ?? 1f;
-        return Mathf.Max(0, Mathf.CeilToInt(amount * multiplier));
+        return Mathf.Max(0, (int)Math.Ceiling((decimal)amount * (decimal)multiplier));
     }
 
     private static void RemoveProblematicWearNTear(GameObject prefab)

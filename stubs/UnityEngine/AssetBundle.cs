@@ -3,12 +3,14 @@
 //   line 1: exactly "UnityFS-placeholder" (anything else loads as null, a broken bundle)
 //   an unindented non-empty line: one asset, by its path in original case; '#' starts a comment line
 //   indented lines under a .prefab: "<child path or .> : Component, Component" (path relative, '/'
-//   separated, intermediate children created; "." is the root; the list may be empty)
+//   separated, intermediate children created; "." is the root; the list may be empty); a component
+//   may be followed by public field values, "ZNetView m_persistent=true"
 // Component names resolve when the bundle loads, in the loaded assemblies: full name, then
 // "UnityEngine." + name, then a unique Component subclass with that simple name; no match gives a
 // missing script (null slot). Prefab assets are GameObjects outside the scene (no lifecycle).
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -134,9 +136,10 @@ namespace UnityEngine
                 }
             }
 
-            foreach (string componentName in line.Substring(colon + 1).Split(',').Select(c => c.Trim()).Where(c => c.Length > 0))
+            foreach (string entry in line.Substring(colon + 1).Split(',').Select(c => c.Trim()).Where(c => c.Length > 0))
             {
-                Type type = resolver.Resolve(componentName);
+                string[] words = entry.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+                Type type = resolver.Resolve(words[0]);
                 if (type == typeof(Transform))
                 {
                     continue;
@@ -149,6 +152,17 @@ namespace UnityEngine
                 }
 
                 Component component = target.AddComponentSilently(type);
+                foreach (string[] value in words.Skip(1).Select(w => w.Split('=')))
+                {
+                    FieldInfo field = type.GetField(value[0], BindingFlags.Public | BindingFlags.Instance);
+                    if (value.Length != 2 || field == null)
+                    {
+                        throw new InvalidDataException($"Placeholder bundle line {lineNumber}: '{string.Join("=", value)}' is not a public field of {type.Name} with a value.");
+                    }
+
+                    field.SetValue(component, Convert.ChangeType(value[1], field.FieldType, CultureInfo.InvariantCulture));
+                }
+
                 if (component is Renderer renderer)
                 {
                     renderer.m_materials = new[] { Material.Default };

@@ -71,7 +71,8 @@ public sealed class AirshipRegistrationTests
         }
 
         List<GameObject> destruction = ZNetScene.instance.m_prefabs.Where(p => p != null && p.name.StartsWith("DS_", StringComparison.Ordinal)).ToList();
-        Assert.Equal(4, destruction.Count);
+        Assert.Equal(new[] { "DS_AirShipOne", "DS_AirShipTwo", "DS_AirShipThree", "DS_MagicBroom" }, destruction.Select(ds => ds.name));
+        Assert.All(destruction, ds => Assert.Same(ds, ZNetScene.instance.GetPrefab(ds.name)));
         Assert.All(destruction, ds => Assert.True(ds.transform.Find("Debris") != null && ds.GetComponent<ZNetView>() == null));
     }
 

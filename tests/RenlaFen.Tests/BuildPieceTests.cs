@@ -231,6 +231,10 @@ public sealed class BuildPieceTests
             Assert.Null(PrefabManager.Instance.GetPrefab("Calsafen_FreyaSitting01"));
             Assert.Null(TablePiece("Calsafen_FreyaSitting02"));
             Assert.DoesNotContain(_world.Log, line => line.Contains("AddPieceCategory") || line.Contains("Calsafen category"));
+
+            // A whole product stays whole: 100 * 1.2 = 120.
+            _world.Reload(("Recipes", "Recipe cost multiplier", "1.2"));
+            Assert.Equal("Stone x120 kept, BlackMarble x36 kept, SurtlingCore x10 kept, Bronze x12 kept", Cost(TablePiece("piece_calsafen_monument")));
         }
         finally
         {

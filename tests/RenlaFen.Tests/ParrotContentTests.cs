@@ -125,7 +125,6 @@ public sealed class ParrotContentTests
     [Fact]
     public void RestingEggHatchesATamedMacawThatFollowsTheClosePlayerAndOneFarFromPlayersStaysUncommanded()
     {
-        Vector3 playerPosition = _world.Player.transform.position;
         WithShortHatchTime(() =>
         {
             _world.Player.transform.position = new Vector3(-200f, 0f, 10f);
@@ -137,6 +136,14 @@ public sealed class ParrotContentTests
             EngineHost.RunSeconds(5.5f);
             Assert.Equal(5f, zdo.GetFloat("PR_HatchTimer"));
             Assert.Matches(@"^Parrot Egg\n.*Hatching: 50%", near.GetComponent<ItemDrop>().GetHoverText());
+
+            // A world save keeps both eggs and the timer; the reload spawns the player where it stood.
+            ZDOID farId = far.GetComponent<ZNetView>().GetZDO().m_uid;
+            ValheimHost.SaveWorld();
+            ValheimHost.ReloadWorld();
+            (near, far) = (ZNetScene.instance.FindInstance(zdo.m_uid), ZNetScene.instance.FindInstance(farId));
+            zdo = near.GetComponent<ZNetView>().GetZDO();
+            Assert.True(far != null && zdo.GetFloat("PR_HatchTimer") == 5f);
 
             for (int i = 0; i < 400 && (near != null || far != null); i++)
             {
@@ -150,9 +157,14 @@ public sealed class ParrotContentTests
             GameObject farParrot = ParrotNear(new Vector3(-200f, 0.5f, 60f));
             Assert.True(nearParrot != null && farParrot != null, "no macaw half a unit above each egg");
             Assert.True(nearParrot.GetComponent<Character>().IsTamed() && farParrot.GetComponent<Character>().IsTamed());
-            Assert.Same(_world.Player.gameObject, nearParrot.GetComponent<MonsterAI>().GetFollowTarget());
+            Assert.Same(Player.m_localPlayer.gameObject, nearParrot.GetComponent<MonsterAI>().GetFollowTarget());
             Assert.Null(farParrot.GetComponent<MonsterAI>().GetFollowTarget());
-        }, () => _world.Player.transform.position = playerPosition);
+
+            ZDOID macaw = nearParrot.GetComponent<ZNetView>().GetZDO().m_uid;
+            ValheimHost.SaveWorld();
+            ValheimHost.ReloadWorld();
+            Assert.True(ZNetScene.instance.FindInstance(macaw).GetComponent<Character>().IsTamed());
+        }, _world.StartWorld);
     }
 
     [Fact]

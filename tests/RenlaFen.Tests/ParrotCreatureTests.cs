@@ -220,6 +220,8 @@ public sealed class ParrotCreatureTests
     public void HungryParrotEatsTheClosestFoodButAFlyingOneFindsNone()
     {
         GameObject parrot = PlaceAt("PR_Parrot1", 40f);
+        EngineHost.RunSeconds(6f);
+        Assert.NotEmpty(parrot.GetComponent<MonsterAI>().m_consumeItems);
         GameObject wood = PlaceAt("Wood", 40f, -401f), berry = PlaceAt("Raspberry", 40f, -403f), far = PlaceAt("Blueberries", 40f, -404.5f);
         try
         {

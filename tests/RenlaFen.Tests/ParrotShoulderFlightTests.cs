@@ -150,6 +150,7 @@ public sealed class ParrotShoulderFlightTests : IDisposable
         EngineHost.RunSeconds(6f);
 
         Assert.True(OnShoulder(summoned));
+        Assert.False(summoned.GetComponent<MonsterAI>().enabled || ParrotFlightBehavior.IsInFollowFlight(summoned.GetComponent<Character>()));
         Assert.True(Said("Parrot perched on shoulder"));
         Assert.False(Said("You whistle for your parrot"));
     }

@@ -320,7 +320,13 @@ public sealed class CalsafenAirshipRegistry
     /// <summary>
     /// The asset is instantiated so that the bundle's prefab is never modified.
     /// </summary>
-    private bool RegisterRawPrefab(string assetPath) => RegisterPrefab(UnityEngine.Object.Instantiate(_loader.LoadPrefab(assetPath)));
+    private bool RegisterRawPrefab(string assetPath)
+    {
+        var source = _loader.LoadPrefab(assetPath);
+        var prefab = UnityEngine.Object.Instantiate(source);
+        prefab.name = source.name;
+        return RegisterPrefab(prefab);
+    }
 
     private bool RegisterPrefab(GameObject prefab)
     {

@@ -461,6 +461,13 @@ public class ShoulderParrot : MonoBehaviour
       ParrotDebugLog.Info(ParrotsPlugin.ParrotsLogger, "[Shoulder] Bone tracking: " + (m_shoulderBone != null ? m_shoulderBone.name : "NOT FOUND, using fallback"));
     }
 
+    // Before the AI is turned off: leaving follow flight turns the AI back on.
+    ParrotFlightBehavior flightBehavior = GetComponent<ParrotFlightBehavior>();
+    if (flightBehavior != null)
+    {
+      flightBehavior.enabled = false;
+    }
+
     if (m_ai != null)
     {
       // Restored to the AI in FinalizeDismount so the parrot returns to whatever it followed
@@ -497,12 +504,6 @@ public class ShoulderParrot : MonoBehaviour
     m_savedLayer = gameObject.layer;
     SetLayerRecursive(gameObject, LayerMask.NameToLayer("Ignore Raycast"));
     ParrotsPlugin.ParrotsLogger.LogDebug($"[Shoulder] Layer changed from {m_savedLayer} to Ignore Raycast");
-
-    ParrotFlightBehavior flightBehavior = GetComponent<ParrotFlightBehavior>();
-    if (flightBehavior != null)
-    {
-      flightBehavior.enabled = false;
-    }
 
     // Mount-Transition: Parrot fliegt mit Animation zur Schulter
     m_mountStartOffset = transform.position - player.transform.position;
