@@ -405,13 +405,15 @@ public sealed class RenlaFenPlugin : BaseUnityPlugin
             GameObject customPrefab = CreateDancerPiecePrefab(source.gameObject, spec);
             Sprite icon = GetOrCreateIcon(spec);
             PrepareBuildPiece(customPrefab, spec, icon);
-            customPrefab.SetActive(true);
-            // The active template is parked far below the world so it is not seen or hit at its
-            // spawn position.
+            // The template is parked far below the world so it is not seen or hit at its spawn
+            // position.
             customPrefab.transform.position = new Vector3(0f, -10000f, 0f);
             // Keeps the template alive across scene loads, because Jotunn holds a reference to it.
             UnityEngine.Object.DontDestroyOnLoad(customPrefab);
             RegisterWithJotunn(customPrefab, spec, icon);
+            // Activated only once Jotunn keeps it under its inactive parent, so the template's own
+            // ZNetView does not wake (and, with no world yet, remove itself). Placed copies wake.
+            customPrefab.SetActive(true);
             RegisteredPrefabs.Add(customPrefab);
             DancerLogInfo($"Registered Calsafen build piece '{spec.ExposedPrefabName}' from '{spec.SourceName}'.");
         }
@@ -429,10 +431,10 @@ public sealed class RenlaFenPlugin : BaseUnityPlugin
                 GameObject customPrefab = CreateStructurePrefab(spec);
                 Sprite icon = CreateStructureIcon(spec);
                 PrepareBuildPiece(customPrefab, spec.DisplayName, spec.Description, icon);
-                customPrefab.SetActive(true);
                 customPrefab.transform.position = new Vector3(0f, -10000f, 0f);
                 UnityEngine.Object.DontDestroyOnLoad(customPrefab);
                 RegisterWithJotunn(customPrefab, spec.DisplayName, spec.Description, spec.Requirements, icon);
+                customPrefab.SetActive(true);
                 RegisteredPrefabs.Add(customPrefab);
                 registered++;
                 DancerLogInfo($"Registered Calsafen structure piece '{spec.PrefabName}'.");
@@ -546,9 +548,15 @@ public sealed class RenlaFenPlugin : BaseUnityPlugin
             template = scene.GetPrefab("piece_stonefloor2x2");
         }
 
+        // An inactive template gives an inactive clone, so the clone's ZNetView does not wake and
+        // leave a ZDO in a running world. The root is activated once it is registered.
+        bool templateActive = template != null && template.activeSelf;
+        template?.SetActive(false);
         GameObject root = template != null
             ? UnityEngine.Object.Instantiate(template)
             : new GameObject(prefabName);
+        template?.SetActive(templateActive);
+        root.SetActive(false);
         root.name = prefabName;
 
         // The child list is copied first, because destroying children while iterating the
@@ -783,8 +791,14 @@ public sealed class RenlaFenPlugin : BaseUnityPlugin
 
     private static GameObject AddPrefabChild(GameObject parent, string prefabName, string childName, Vector3 localPosition, Vector3 localEuler, Vector3 localScale, Material? material = null)
     {
-        GameObject child = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab(prefabName)
-            ?? throw new InvalidOperationException($"Vanilla Valheim prefab '{prefabName}' was not found."));
+        GameObject source = ZNetScene.instance.GetPrefab(prefabName)
+            ?? throw new InvalidOperationException($"Vanilla Valheim prefab '{prefabName}' was not found.");
+        // Cloned inactive, so its stripped ZNetView leaves no ZDO behind in the running world; it
+        // is activated under the still inactive root below.
+        bool sourceActive = source.activeSelf;
+        source.SetActive(false);
+        GameObject child = UnityEngine.Object.Instantiate(source);
+        source.SetActive(sourceActive);
         child.name = childName;
         StripBuildComponents(child);
         if (material != null)
@@ -796,6 +810,7 @@ public sealed class RenlaFenPlugin : BaseUnityPlugin
         child.transform.localPosition = localPosition;
         child.transform.localRotation = Quaternion.Euler(localEuler);
         child.transform.localScale = localScale;
+        child.SetActive(true);
         SetLayerRecursive(child, parent.layer);
         return child;
     }
@@ -1549,6 +1564,8 @@ public sealed class RenlaFenPlugin : BaseUnityPlugin
                 return true;
             }
 
+            // As the game's removal does, the costs marked for recovery are dropped first.
+            piece.DropResources();
             DestroyCalsafenPiece(piece);
             return false;
         }

@@ -266,7 +266,8 @@ public class ZDOMan
 
 /// <summary>
 /// An object's network view. In a running world it gets a ZDO in Awake (owned by the local session, or
-/// the ZDO handed over by a world load) and registers as that ZDO's instance in ZNetScene.
+/// the ZDO handed over by a world load) and registers as that ZDO's instance in ZNetScene; woken with
+/// no world running, it removes itself.
 /// </summary>
 public class ZNetView : MonoBehaviour
 {
@@ -285,6 +286,7 @@ public class ZNetView : MonoBehaviour
     {
         if (ZDOMan.instance == null)
         {
+            Destroy(this);
             return;
         }
 

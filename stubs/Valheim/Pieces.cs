@@ -69,6 +69,25 @@ public class Piece : MonoBehaviour
         }
     }
 
+    /// <summary>Drops each cost item marked m_recover above the piece, in stacks of at most its stack size.</summary>
+    public void DropResources()
+    {
+        foreach (Requirement requirement in m_resources)
+        {
+            if (requirement.m_resItem == null || !requirement.m_recover)
+            {
+                continue;
+            }
+
+            for (int amount = requirement.m_amount; amount > 0;)
+            {
+                ItemDrop drop = Instantiate(requirement.m_resItem.gameObject, transform.position + Vector3.up, Quaternion.identity).GetComponent<ItemDrop>();
+                drop.m_itemData.m_stack = Mathf.Min(amount, Mathf.Max(1, drop.m_itemData.m_shared.m_maxStackSize));
+                amount -= drop.m_itemData.m_stack;
+            }
+        }
+    }
+
 }
 
 /// <summary>The pieces a tool (the Hammer) can build, with its category tabs.</summary>

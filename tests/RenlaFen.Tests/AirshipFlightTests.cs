@@ -151,6 +151,18 @@ public sealed class AirshipFlightTests : System.IDisposable
         Assert.Null(Player.GetDoodadController());
         Assert.Equal(Enumerable.Repeat("Added Ancient Core fuel.", 3), MessageHud.instance.m_messages);
         Assert.Contains("Ancient Core: 3/300", pilot.GetHoverText());
+
+        // Another player's client burned two units: this core adds to the shared value.
+        var zdo = ship.GetComponent<ZNetView>().GetZDO();
+        zdo.SetOwner(2002L);
+        zdo.Set(FuelKey, 1f);
+        Assert.True(pilot.Interact(Player, false, true));
+        Assert.Equal(2f, zdo.GetFloat(FuelKey));
+        // Another player refuelled: this client sees it from the next frame.
+        zdo.SetOwner(2002L);
+        zdo.Set(FuelKey, 7f);
+        EngineHost.Frame();
+        Assert.Contains("Ancient Core: 7/300", pilot.GetHoverText());
     }
 
     [Fact]

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using BepInEx.Bootstrap;
 using HarmonyLib;
 using Jotunn.Managers;
@@ -89,7 +90,8 @@ public sealed class BuildPieceTests
         foreach ((Piece piece, string name, int children) in new[] { (sigil, "Calsafen Sigil", 8), (monument, "Calsafen Monument", 15), (totem, "Calsafen Totem", 9) })
         {
             Assert.Equal(("Calsafen", name, 128, children), (Tab(piece), piece.m_name, piece.m_icon.texture.width, piece.transform.childCount));
-            // Children are stripped of their own network, piece, wear and collider components.
+            // Children are stripped of their own network, piece, wear and collider components; no view woke on the template.
+            Assert.False(piece.GetComponent<ZNetView>().IsValid());
             Assert.Single(piece.GetComponentsInChildren<ZNetView>(true));
             Assert.Single(piece.GetComponentsInChildren<Piece>(true));
             Assert.Empty(piece.GetComponentsInChildren<WearNTear>(true));
@@ -144,6 +146,12 @@ public sealed class BuildPieceTests
         Assert.Null(ZDOMan.instance.GetZDO(dancerZdo.m_uid));
         Assert.Same(poleZdo, ZDOMan.instance.GetZDO(poleZdo.m_uid));
         ZDOMan.instance.DestroyZDO(poleZdo);
+
+        // The dancer's costs come back on the ground where it stood.
+        List<ItemDrop> drops = Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None).Where(drop => Near(new Vector3(drop.transform.position.x, 0f, drop.transform.position.z), new Vector3(200f, 0f, 5f))).ToList();
+        Assert.Equal("Coins x20, DeerHide x6, FineWood x8, SurtlingCore x3",
+            string.Join(", ", drops.GroupBy(drop => drop.m_itemData.m_dropPrefab.name).OrderBy(group => group.Key).Select(group => $"{group.Key} x{group.Sum(drop => drop.m_itemData.m_stack)}")));
+        drops.ForEach(drop => ZNetScene.instance.Destroy(drop.gameObject));
     }
 
     [Fact]
@@ -231,6 +239,9 @@ public sealed class BuildPieceTests
             Assert.Null(PrefabManager.Instance.GetPrefab("Calsafen_FreyaSitting01"));
             Assert.Null(TablePiece("Calsafen_FreyaSitting02"));
             Assert.DoesNotContain(_world.Log, line => line.Contains("AddPieceCategory") || line.Contains("Calsafen category"));
+            // Registered in the running world, the structures' vanilla parts left no ZDO in it.
+            var zdos = (List<ZDO>)typeof(ZDOMan).GetMethod("GetAllZDOs", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(ZDOMan.instance, null);
+            Assert.DoesNotContain(zdos, zdo => zdo.GetPrefab() == "piece_darkwoodbeam".GetStableHashCode());
 
             // A whole product stays whole: 100 * 1.2 = 120.
             _world.Reload(("Recipes", "Recipe cost multiplier", "1.2"));

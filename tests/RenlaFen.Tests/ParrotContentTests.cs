@@ -82,11 +82,12 @@ public sealed class ParrotContentTests
     {
         try
         {
-            _world.Reload(("Parrots", "EggHatchSeconds", "300"), ("Parrots", "ParrotTamingTime", "600"));
+            _world.Reload(("Parrots", "EggHatchSeconds", "300"), ("Parrots", "ParrotTamingTime", "600"), ("Parrots", "OldDefaultsMigrated", "false"));
             Assert.Equal((120f, 120f), (Saved("EggHatchSeconds"), Saved("ParrotTamingTime")));
 
+            // Once migrated, values set later stay, old defaults too.
             _world.Reload(("Parrots", "EggHatchSeconds", "200"), ("Parrots", "ParrotTamingTime", "300"));
-            Assert.Equal((200f, 120f), (Saved("EggHatchSeconds"), Saved("ParrotTamingTime")));
+            Assert.Equal((200f, 300f), (Saved("EggHatchSeconds"), Saved("ParrotTamingTime")));
         }
         finally
         {

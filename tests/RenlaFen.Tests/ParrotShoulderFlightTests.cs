@@ -259,6 +259,24 @@ public sealed class ParrotShoulderFlightTests : IDisposable
     }
 
     [Fact]
+    public void CallingAParrotAnotherPeerOwnsTakesItOverSoTheKeySetsItDownAgain()
+    {
+        Parrot(new Vector3(4f, 0f, 0f));
+        GameObject foreign = Parrot(new Vector3(2f, 0f, 0f));
+        Zdo(foreign).SetOwner(_session + 1);
+
+        Press(KeyCode.G);
+        Assert.True(OnShoulder(foreign));
+        Assert.Equal(_session, Zdo(foreign).GetOwner());
+        Assert.True(Zdo(foreign).GetBool("PR_shoulder"));
+
+        Press(KeyCode.G);
+        EngineHost.RunSeconds(1f);
+        Assert.False(OnShoulder(foreign));
+        Assert.Null(ShoulderParrot.MountedParrot);
+    }
+
+    [Fact]
     public void ACopyThatIsNotTheOwnerFollowsThePerchAndFlightModeInTheZdo()
     {
         GameObject parrot = Parrot(new Vector3(3f, 0f, 0f));

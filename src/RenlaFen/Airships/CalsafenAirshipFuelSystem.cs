@@ -68,6 +68,10 @@ namespace RenlaFen.Airships
 
         private void Update()
         {
+            // The shared value is read every frame, so fuel that another player added or burned
+            // shows here too.
+            if (_nview != null && _nview.IsValid() && _nview.GetZDO() != null)
+                _fuel = _nview.GetZDO().GetFloat(FuelKey, _fuel);
             if (_pilot == null)
                 _pilot = GetComponent<CalsafenAirshipControlsPilot>();
             // Only the instance where IsLocalPilot is true burns fuel, and nothing burns once the
@@ -96,6 +100,9 @@ namespace RenlaFen.Airships
         public bool AddFuel(Player player)
         {
             var maxFuel = EnsureCapacity();
+            // Adds to the shared value, not to what this client read earlier.
+            if (_nview != null && _nview.IsValid() && _nview.GetZDO() != null)
+                _fuel = _nview.GetZDO().GetFloat(FuelKey, _fuel);
             bool leftShift = Input.GetKey(KeyCode.LeftShift);
             bool rightShift = Input.GetKey(KeyCode.RightShift);
             var inventory = player.GetInventory();

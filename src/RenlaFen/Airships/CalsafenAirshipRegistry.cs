@@ -318,14 +318,22 @@ public sealed class CalsafenAirshipRegistry
     }
 
     /// <summary>
-    /// The asset is instantiated so that the bundle's prefab is never modified.
+    /// The asset is instantiated so that the bundle's prefab is never modified. The clone is made
+    /// inactive, as in RegisterVehicle, and activated once PrefabManager holds it, so its
+    /// components do not wake on the template.
     /// </summary>
     private bool RegisterRawPrefab(string assetPath)
     {
         var source = _loader.LoadPrefab(assetPath);
+        var wasActive = source.activeSelf;
+        source.SetActive(false);
         var prefab = UnityEngine.Object.Instantiate(source);
+        source.SetActive(wasActive);
         prefab.name = source.name;
-        return RegisterPrefab(prefab);
+        if (!RegisterPrefab(prefab))
+            return false;
+        prefab.SetActive(wasActive);
+        return true;
     }
 
     private bool RegisterPrefab(GameObject prefab)

@@ -185,6 +185,11 @@ namespace RenlaFen.Parrots
             {
                 m_isInFollowFlight = false;
                 m_monsterAI.enabled = true;
+                if (m_body != null)
+                {
+                    m_body.useGravity = true;
+                    m_body.interpolation = m_savedInterpolation;
+                }
             }
             if (m_nonOwnerFollowFlight)
             {

@@ -124,6 +124,7 @@ namespace RenlaFen.Parrots
         public ConfigEntry<float> ParrotReturnDistance { get; }
         public ConfigEntry<float> ParrotTeleportDistance { get; }
         public ConfigEntry<bool> EnableParrotDebugLogs { get; }
+        public ConfigEntry<bool> OldDefaultsMigrated { get; }
 
         public ParrotConfig(ConfigFile config)
         {
@@ -150,6 +151,7 @@ namespace RenlaFen.Parrots
             ParrotReturnDistance = config.Bind("Parrots", "ParrotReturnDistance", 25f, new ConfigDescription("Distance where an owned parrot forcefully resumes follow/catch-up.", new AcceptableValueRange<float>(5f, 200f)));
             ParrotTeleportDistance = config.Bind("Parrots", "ParrotTeleportDistance", 100f, new ConfigDescription("Distance where an owned parrot teleports safely near its owner.", new AcceptableValueRange<float>(20f, 500f)));
             EnableParrotDebugLogs = config.Bind("Parrots", "EnableParrotDebugLogs", false, "Enable verbose Calsafen parrot diagnostics.");
+            OldDefaultsMigrated = config.Bind("Parrots", "OldDefaultsMigrated", false, "Set after the first launch; old EggHatchSeconds and ParrotTamingTime defaults are then left as they are.");
 
             // These five are overwritten after binding on every construction, so whatever the
             // config file holds for them has no effect at runtime.
@@ -176,7 +178,7 @@ namespace RenlaFen.Parrots
             bool migrated = false;
 
             // EggHatchSeconds migration/default handling.
-            if (EggHatchSeconds.Value == 300f)
+            if (!OldDefaultsMigrated.Value && EggHatchSeconds.Value == 300f)
             {
                 EggHatchSeconds.Value = 120f;
                 migrated = true;
@@ -186,7 +188,7 @@ namespace RenlaFen.Parrots
             }
 
             // ParrotTamingTime migration/default handling.
-            if (ParrotTamingTime.Value == 600f || ParrotTamingTime.Value == 300f)
+            if (!OldDefaultsMigrated.Value && (ParrotTamingTime.Value == 600f || ParrotTamingTime.Value == 300f))
             {
                 float oldValue = ParrotTamingTime.Value;
                 ParrotTamingTime.Value = 120f;
@@ -194,6 +196,7 @@ namespace RenlaFen.Parrots
                 ParrotDebugLog.Info(log, $"[CalsafenParrots] Migrated old default ParrotTamingTime={oldValue} to new default 120.");
             }
 
+            OldDefaultsMigrated.Value = true;
             if (migrated)
             {
                 ParrotDebugLog.Info(log, "[CalsafenParrots] Old Parrots config defaults were updated once. If you want custom timings, edit the config file after this launch.");

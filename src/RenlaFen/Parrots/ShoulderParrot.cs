@@ -240,7 +240,7 @@ public class ShoulderParrot : MonoBehaviour
     {
       if (sp.m_parrot == null) continue;
       if (!sp.m_parrot.IsTamed() || sp.m_parrot.IsDead()) continue;
-      if (sp.m_onShoulder) continue;
+      if (sp.m_onShoulder || sp.m_remoteOnShoulder) continue;
       if (sp.m_dismountCooldown > 0f) continue;
       if (sp.m_ai != null && ParrotCompat.GetFollowTargetSafe(sp.m_ai) != null && ParrotCompat.GetFollowTargetSafe(sp.m_ai) != player.gameObject)
         continue;
@@ -266,7 +266,7 @@ public class ShoulderParrot : MonoBehaviour
     {
       if (sp.m_parrot == null) continue;
       if (!sp.m_parrot.IsTamed() || sp.m_parrot.IsDead()) continue;
-      if (sp.m_onShoulder) continue;
+      if (sp.m_onShoulder || sp.m_remoteOnShoulder) continue;
       if (sp.m_dismountCooldown > 0f) continue;
       if (sp.m_ai == null) continue;
       if (ParrotCompat.GetFollowTargetSafe(sp.m_ai) != null && ParrotCompat.GetFollowTargetSafe(sp.m_ai) != player.gameObject)
@@ -441,6 +441,11 @@ public class ShoulderParrot : MonoBehaviour
     MountedParrot = this;
     m_loggedKinematicReset = false;
     m_loggedCharacterReset = false;
+
+    // Ownership is claimed first: only the owner's Update reads the key that dismounts it, and only
+    // the owner writes the keys below.
+    if (m_nview != null && m_nview.IsValid() && !m_nview.IsOwner())
+      m_nview.ClaimOwnership();
 
     // ZDO-Sync: Schultersitz-Status broadcasten
     if (m_nview != null && m_nview.IsValid() && m_nview.IsOwner())
