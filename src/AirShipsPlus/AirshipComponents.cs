@@ -1,13 +1,4 @@
-using System;
-using BepInEx;
-using HarmonyLib;
-using Jotunn.Configs;
-using Jotunn.Entities;
-using Jotunn.Extensions;
-using Jotunn.Managers;
-using Jotunn.Utils;
 using UnityEngine;
-using PrefabObjectList = System.Collections.Generic.List<System.ValueTuple<string, UnityEngine.GameObject>>;
 
 namespace AirShipsPlus
 {
