@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using UnityEngine;
-using Object = UnityEngine.Object;
 
 namespace RenlaFen.Airships
 {
@@ -25,7 +24,7 @@ namespace RenlaFen.Airships
 		{
 			get
 			{
-				if ((Object)_bundle != (Object)null)
+				if (_bundle != null)
 				{
 					return _bundle;
 				}
@@ -91,13 +90,12 @@ namespace RenlaFen.Airships
 			{
 				return;
 			}
-			string[] allAssetNames = Bundle.GetAllAssetNames();
-			foreach (string assetPath in allAssetNames)
+			foreach (string assetPath in Bundle.GetAllAssetNames())
 			{
-				GameObject val = Bundle.LoadAsset<GameObject>(assetPath);
-				if (!((Object)val == (Object)null))
+				GameObject asset = Bundle.LoadAsset<GameObject>(assetPath);
+				if (asset != null)
 				{
-					CalsafenAirshipDebug.LogInfo(log, "[CalsafenAirships] Asset='" + assetPath + "' GameObject='" + ((Object)val).name + "' " + $"ZNetView={(Object)(object)val.GetComponentInChildren<ZNetView>(true) != (Object)null} " + $"Piece={(Object)(object)val.GetComponentInChildren<Piece>(true) != (Object)null} " + $"ItemDrop={(Object)(object)val.GetComponentInChildren<ItemDrop>(true) != (Object)null} " + $"WearNTear={(Object)(object)val.GetComponentInChildren<WearNTear>(true) != (Object)null} " + $"Rigidbody={(Object)(object)val.GetComponentInChildren<Rigidbody>(true) != (Object)null}");
+					CalsafenAirshipDebug.LogInfo(log, "[CalsafenAirships] Asset='" + assetPath + "' GameObject='" + asset.name + "' " + $"ZNetView={asset.GetComponentInChildren<ZNetView>(true) != null} " + $"Piece={asset.GetComponentInChildren<Piece>(true) != null} " + $"ItemDrop={asset.GetComponentInChildren<ItemDrop>(true) != null} " + $"WearNTear={asset.GetComponentInChildren<WearNTear>(true) != null} " + $"Rigidbody={asset.GetComponentInChildren<Rigidbody>(true) != null}");
 				}
 			}
 		}

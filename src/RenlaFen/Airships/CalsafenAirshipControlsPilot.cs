@@ -1,6 +1,5 @@
 using System;
 using UnityEngine;
-using Object = UnityEngine.Object;
 
 namespace RenlaFen.Airships
 {
@@ -10,9 +9,6 @@ namespace RenlaFen.Airships
 	/// </summary>
 	public sealed class CalsafenAirshipControlsPilot : MonoBehaviour, Hoverable, Interactable, IDoodadController
 	{
-		/// <summary>
-		/// The ZDO reads and writes below spell this key inline. Both spellings must stay equal.
-		/// </summary>
 		private const string PilotKey = "calsafen_airship_pilot";
 		private static readonly Vector3 RunebroomSeatLocalPosition = new Vector3(0f, -0.26f, 0.25f);
 		private static readonly Vector3 RunebroomSeatLocalRotation = new Vector3(0f, 0f, 0f);
@@ -40,9 +36,9 @@ namespace RenlaFen.Airships
 		{
 			get
 			{
-				if ((Object)_pilot != (Object)null)
+				if (_pilot != null)
 				{
-					return (Object)_pilot == (Object)Player.m_localPlayer;
+					return _pilot == Player.m_localPlayer;
 				}
 				return false;
 			}
@@ -66,66 +62,67 @@ namespace RenlaFen.Airships
 
 		private void Awake()
 		{
-			_nview = ((Component)this).GetComponent<ZNetView>();
+			_nview = GetComponent<ZNetView>();
 			// Missing references are fetched again in each entry point, so the component works
 			// whether or not Configure was called.
-			if ((object)_fuel == null)
+			if (_fuel is null)
 			{
-				_fuel = ((Component)this).GetComponent<CalsafenAirshipFuelSystem>();
+				_fuel = GetComponent<CalsafenAirshipFuelSystem>();
 			}
 		}
 
 		private void Start()
 		{
-			if ((object)_nview == null)
+			if (_nview is null)
 			{
-				_nview = ((Component)this).GetComponent<ZNetView>();
+				_nview = GetComponent<ZNetView>();
 			}
-			if ((object)_fuel == null)
+			if (_fuel is null)
 			{
-				_fuel = ((Component)this).GetComponent<CalsafenAirshipFuelSystem>();
+				_fuel = GetComponent<CalsafenAirshipFuelSystem>();
 			}
 		}
 
 		public bool Interact(Humanoid user, bool hold, bool alt)
 		{
-			if ((object)_nview == null)
+			if (_nview is null)
 			{
-				_nview = ((Component)this).GetComponent<ZNetView>();
+				_nview = GetComponent<ZNetView>();
 			}
-			if ((object)_fuel == null)
+			if (_fuel is null)
 			{
-				_fuel = ((Component)this).GetComponent<CalsafenAirshipFuelSystem>();
+				_fuel = GetComponent<CalsafenAirshipFuelSystem>();
 			}
 			// Used only for logging: player name, else object name, else "NULL". The ID is 0 for
 			// non-players.
-			string arg = ((!((object)user is Player player)) ? (((Object)(object)user != (Object)null) ? ((Object)user).name : "NULL") : player.GetPlayerName());
-			long arg2 = ((!((object)user is Player player2)) ? 0 : player2.GetPlayerID());
-			bool flag = Input.GetKey(KeyCode.LeftShift);
-			bool flag2 = Input.GetKey(KeyCode.RightShift);
+			Player player = user as Player;
+			string userName = player is not null ? player.GetPlayerName() : user != null ? user.name : "NULL";
+			long userId = player is not null ? player.GetPlayerID() : 0;
+			bool leftShift = Input.GetKey(KeyCode.LeftShift);
+			bool rightShift = Input.GetKey(KeyCode.RightShift);
 			// Either Shift key or the game's alt interaction selects fueling over piloting.
-			bool flag3 = alt || flag || flag2;
-			CalsafenAirshipDebug.Log($"[CalsafenAirships] Interact vehicle={((Object)((Component)this).gameObject).name} user={arg}/{arg2} hold={hold} alt={alt} leftShift={flag} rightShift={flag2} shiftHeld={flag3} fuel={_fuel != null} nview={_nview != null}");
+			bool shiftHeld = alt || leftShift || rightShift;
+			CalsafenAirshipDebug.Log($"[CalsafenAirships] Interact vehicle={gameObject.name} user={userName}/{userId} hold={hold} alt={alt} leftShift={leftShift} rightShift={rightShift} shiftHeld={shiftHeld} fuel={_fuel != null} nview={_nview != null}");
 			// Held-key repeats and non-player users are ignored, so holding E does not keep
 			// starting the pilot.
-			if (hold || user is not Player player3)
+			if (hold || player is null)
 			{
 				return false;
 			}
-			if (flag3)
+			if (shiftHeld)
 			{
-				CalsafenAirshipDebug.Log($"[CalsafenAirships] Interact chose fuel vehicle={((Object)((Component)this).gameObject).name} player={player3.GetPlayerName()}/{player3.GetPlayerID()}");
-				return _fuel != null && _fuel.AddFuel(player3);
+				CalsafenAirshipDebug.Log($"[CalsafenAirships] Interact chose fuel vehicle={gameObject.name} player={player.GetPlayerName()}/{player.GetPlayerID()}");
+				return _fuel != null && _fuel.AddFuel(player);
 			}
-			CalsafenAirshipDebug.Log($"[CalsafenAirships] Interact chose pilot vehicle={((Object)((Component)this).gameObject).name} player={player3.GetPlayerName()}/{player3.GetPlayerID()}");
-			return StartPilot(player3);
+			CalsafenAirshipDebug.Log($"[CalsafenAirships] Interact chose pilot vehicle={gameObject.name} player={player.GetPlayerName()}/{player.GetPlayerID()}");
+			return StartPilot(player);
 		}
 
 		public string GetHoverText()
 		{
-			if ((object)_fuel == null)
+			if (_fuel is null)
 			{
-				_fuel = ((Component)this).GetComponent<CalsafenAirshipFuelSystem>();
+				_fuel = GetComponent<CalsafenAirshipFuelSystem>();
 			}
 			// Without a fuel system, the hover text shows an empty tank of 300.
 			string text = _fuel?.StatusText() ?? "Ancient Core: 0/300";
@@ -152,9 +149,9 @@ namespace RenlaFen.Airships
 		/// </summary>
 		public bool IsValid()
 		{
-			if ((Object)this != (Object)null && (Object)((Component)this).gameObject != (Object)null)
+			if (this != null && gameObject != null)
 			{
-				return ((Behaviour)this).isActiveAndEnabled;
+				return isActiveAndEnabled;
 			}
 			return false;
 		}
@@ -165,10 +162,9 @@ namespace RenlaFen.Airships
 			// create the seat.
 			if (!IsRunebroom())
 			{
-				return ((Component)this).transform.position;
+				return transform.position;
 			}
-			Transform obj = EnsureRunebroomSeat();
-			return obj.position;
+			return EnsureRunebroomSeat().position;
 		}
 
 		/// <summary>
@@ -184,30 +180,30 @@ namespace RenlaFen.Airships
 		public void OnUseStop(Player player)
 		{
 			// Calls for anyone other than the current pilot are ignored.
-			if ((Object)_pilot == (Object)player)
+			if (_pilot == player)
 			{
 				DetachRunebroomPilot(player);
-				CalsafenAirshipDebug.Log($"[CalsafenAirships] Pilot stopped vehicle={((Object)((Component)this).gameObject).name} player={player.GetPlayerName()}/{player.GetPlayerID()}");
+				CalsafenAirshipDebug.Log($"[CalsafenAirships] Pilot stopped vehicle={gameObject.name} player={player.GetPlayerName()}/{player.GetPlayerID()}");
 				_pilot = null;
 				// Only the owner writes the ZDO. A pilot ID of 0 means no pilot.
-				if ((Object)_nview != (Object)null && _nview.IsValid() && _nview.GetZDO() != null && _nview.IsOwner())
+				if (_nview != null && _nview.IsValid() && _nview.GetZDO() != null && _nview.IsOwner())
 				{
-					_nview.GetZDO().Set("calsafen_airship_pilot", 0L);
+					_nview.GetZDO().Set(PilotKey, 0L);
 				}
 			}
 		}
 
 		public bool UseItem(Humanoid user, ItemDrop.ItemData item)
 		{
-			if ((object)_fuel == null)
+			if (_fuel is null)
 			{
-				_fuel = ((Component)this).GetComponent<CalsafenAirshipFuelSystem>();
+				_fuel = GetComponent<CalsafenAirshipFuelSystem>();
 			}
-			string arg = ((item?.m_shared != null) ? item.m_shared.m_name : "NULL");
-			string arg2 = ((item?.m_dropPrefab != null) ? ((Object)item.m_dropPrefab).name : "NULL");
-			bool flag = CalsafenAirshipFuelSystem.IsFuelItem(item);
-			CalsafenAirshipDebug.Log($"[CalsafenAirships] UseItem vehicle={((Object)((Component)this).gameObject).name} item={arg} prefab={arg2} isFuel={flag} fuel={_fuel != null}");
-			if (!(user is Player player) || !flag)
+			string itemName = item?.m_shared != null ? item.m_shared.m_name : "NULL";
+			string prefabName = item?.m_dropPrefab != null ? item.m_dropPrefab.name : "NULL";
+			bool isFuel = CalsafenAirshipFuelSystem.IsFuelItem(item);
+			CalsafenAirshipDebug.Log($"[CalsafenAirships] UseItem vehicle={gameObject.name} item={itemName} prefab={prefabName} isFuel={isFuel} fuel={_fuel != null}");
+			if (!(user is Player player) || !isFuel)
 			{
 				return false;
 			}
@@ -221,43 +217,43 @@ namespace RenlaFen.Airships
 
 		private bool StartPilot(Player player)
 		{
-			if ((object)_nview == null)
+			if (_nview is null)
 			{
-				_nview = ((Component)this).GetComponent<ZNetView>();
+				_nview = GetComponent<ZNetView>();
 			}
 			// Ownership is claimed first so that the owner-only write of the pilot ID below can
 			// succeed.
-			if ((Object)_nview != (Object)null && _nview.IsValid() && !_nview.IsOwner())
+			if (_nview != null && _nview.IsValid() && !_nview.IsOwner())
 			{
 				_nview.ClaimOwnership();
 			}
 			// The pilot is set before StartDoodadControl. If that call throws, piloting still
 			// counts as started and true is returned.
 			_pilot = player;
-			bool flag = false;
+			bool doodadControl = false;
 			try
 			{
 				player.StartDoodadControl(this);
-				flag = true;
+				doodadControl = true;
 			}
 			catch (Exception ex)
 			{
-				Debug.LogWarning($"[CalsafenAirships] StartDoodadControl failed vehicle={((Object)((Component)this).gameObject).name} player={player.GetPlayerName()}/{player.GetPlayerID()} error={ex.GetType().Name}: {ex.Message}");
+				Debug.LogWarning($"[CalsafenAirships] StartDoodadControl failed vehicle={gameObject.name} player={player.GetPlayerName()}/{player.GetPlayerID()} error={ex.GetType().Name}: {ex.Message}");
 			}
-			bool flag2 = false;
-			if ((Object)_nview != (Object)null && _nview.IsValid() && _nview.GetZDO() != null && _nview.IsOwner())
+			bool zdoPilotSet = false;
+			if (_nview != null && _nview.IsValid() && _nview.GetZDO() != null && _nview.IsOwner())
 			{
-				_nview.GetZDO().Set("calsafen_airship_pilot", player.GetPlayerID());
-				flag2 = true;
+				_nview.GetZDO().Set(PilotKey, player.GetPlayerID());
+				zdoPilotSet = true;
 			}
 			AttachRunebroomPilot(player);
-			CalsafenAirshipDebug.Log($"[CalsafenAirships] Pilot started vehicle={((Object)((Component)this).gameObject).name} player={player.GetPlayerName()}/{player.GetPlayerID()} doodadControl={flag} zdoPilotSet={flag2}");
+			CalsafenAirshipDebug.Log($"[CalsafenAirships] Pilot started vehicle={gameObject.name} player={player.GetPlayerName()}/{player.GetPlayerID()} doodadControl={doodadControl} zdoPilotSet={zdoPilotSet}");
 			return true;
 		}
 
 		private bool IsRunebroom()
 		{
-			string name = ((Object)((Component)this).gameObject).name;
+			string name = gameObject.name;
 			// Case-insensitive substring match on either name, so clone suffixes still match.
 			if (name.IndexOf("MagicBroom", StringComparison.OrdinalIgnoreCase) < 0)
 			{
@@ -273,23 +269,23 @@ namespace RenlaFen.Airships
 		/// </summary>
 		private Transform EnsureRunebroomSeat()
 		{
-			if ((Object)_runebroomSeat != (Object)null)
+			if (_runebroomSeat != null)
 			{
 				return _runebroomSeat;
 			}
 			_runebroomSeat = FindExistingRunebroomSeat();
-			if ((Object)_runebroomSeat == (Object)null)
+			if (_runebroomSeat == null)
 			{
-				GameObject val = new GameObject(RunebroomSeatName);
-				val.transform.SetParent(((Component)this).transform, false);
-				_runebroomSeat = val.transform;
+				GameObject seat = new GameObject(RunebroomSeatName);
+				seat.transform.SetParent(transform, false);
+				_runebroomSeat = seat.transform;
 				_runebroomSeatFallbackCreated = true;
 			}
-			Vector3 localPosition = _runebroomSeat.localPosition;
-			Vector3 localEulerAngles = _runebroomSeat.localEulerAngles;
+			Vector3 previousLocalPosition = _runebroomSeat.localPosition;
+			Vector3 previousLocalRotation = _runebroomSeat.localEulerAngles;
 			_runebroomSeat.localPosition = RunebroomSeatLocalPosition;
 			_runebroomSeat.localEulerAngles = RunebroomSeatLocalRotation;
-			CalsafenAirshipDebug.Log($"[CalsafenAirships] Runebroom seat path={GetTransformPath(_runebroomSeat)} previousLocalPosition={localPosition} previousLocalRotation={localEulerAngles} localPosition={_runebroomSeat.localPosition} localRotation={_runebroomSeat.localEulerAngles}");
+			CalsafenAirshipDebug.Log($"[CalsafenAirships] Runebroom seat path={GetTransformPath(_runebroomSeat)} previousLocalPosition={previousLocalPosition} previousLocalRotation={previousLocalRotation} localPosition={_runebroomSeat.localPosition} localRotation={_runebroomSeat.localEulerAngles}");
 			return _runebroomSeat;
 		}
 
@@ -299,17 +295,15 @@ namespace RenlaFen.Airships
 			// regardless of child order. For example, a child named "rider" is chosen over one
 			// named "seat". Matching is a case-insensitive substring test, and the broom root
 			// itself is excluded.
-			string[] array = new string[9] { "Calsafen_Runebroom_RiderSeat", "attach", "rider", "seat", "chair", "sit", "pilot", "saddle", "vassoura" };
-			Transform[] componentsInChildren = ((Component)this).GetComponentsInChildren<Transform>(true);
-			string[] array2 = array;
-			foreach (string value in array2)
+			string[] keywords = { RunebroomSeatName, "attach", "rider", "seat", "chair", "sit", "pilot", "saddle", "vassoura" };
+			Transform[] children = GetComponentsInChildren<Transform>(true);
+			foreach (string keyword in keywords)
 			{
-				Transform[] array3 = componentsInChildren;
-				foreach (Transform val in array3)
+				foreach (Transform child in children)
 				{
-					if (!((Object)val == (Object)((Component)this).transform) && ((Object)val).name.IndexOf(value, StringComparison.OrdinalIgnoreCase) >= 0)
+					if (child != transform && child.name.IndexOf(keyword, StringComparison.OrdinalIgnoreCase) >= 0)
 					{
-						return val;
+						return child;
 					}
 				}
 			}
@@ -320,16 +314,16 @@ namespace RenlaFen.Airships
 		{
 			if (IsRunebroom())
 			{
-				Transform val = EnsureRunebroomSeat();
+				Transform seat = EnsureRunebroomSeat();
 				try
 				{
-					((Character)player).AttachStart(val, ((Component)this).gameObject, true, false, true, RunebroomAttachAnimation, RunebroomDetachOffset, (Transform)null);
-					Vector3 arg = val.InverseTransformPoint(((Component)player).transform.position);
-					CalsafenAirshipDebug.Log($"[CalsafenAirships] Runebroom pilot attach success vehicle={((Object)((Component)this).gameObject).name} player={player.GetPlayerName()}/{player.GetPlayerID()} seatPath={GetTransformPath(val)} fallbackSeat={_runebroomSeatFallbackCreated} playerRelativeToSeat={arg}");
+					player.AttachStart(seat, gameObject, true, false, true, RunebroomAttachAnimation, RunebroomDetachOffset, null);
+					Vector3 playerRelativeToSeat = seat.InverseTransformPoint(player.transform.position);
+					CalsafenAirshipDebug.Log($"[CalsafenAirships] Runebroom pilot attach success vehicle={gameObject.name} player={player.GetPlayerName()}/{player.GetPlayerID()} seatPath={GetTransformPath(seat)} fallbackSeat={_runebroomSeatFallbackCreated} playerRelativeToSeat={playerRelativeToSeat}");
 				}
 				catch (Exception ex)
 				{
-					Debug.LogWarning($"[CalsafenAirships] Runebroom pilot attach failed vehicle={((Object)((Component)this).gameObject).name} player={player.GetPlayerName()}/{player.GetPlayerID()} seatPath={GetTransformPath(val)} error={ex.GetType().Name}: {ex.Message}");
+					Debug.LogWarning($"[CalsafenAirships] Runebroom pilot attach failed vehicle={gameObject.name} player={player.GetPlayerName()}/{player.GetPlayerID()} seatPath={GetTransformPath(seat)} error={ex.GetType().Name}: {ex.Message}");
 				}
 			}
 		}
@@ -342,16 +336,16 @@ namespace RenlaFen.Airships
 			}
 			try
 			{
-				((Character)player).AttachStop();
+				player.AttachStop();
 				// Places the player 0.8 to the side and 0.6 up in the broom's local space, scaled
 				// with the broom's transform.
-				Vector3 val = ((Component)this).transform.TransformPoint(new Vector3(0.8f, 0.6f, 0f));
-				((Component)player).transform.position = val;
-				CalsafenAirshipDebug.Log($"[CalsafenAirships] Runebroom pilot detach success vehicle={((Object)((Component)this).gameObject).name} player={player.GetPlayerName()}/{player.GetPlayerID()} safePosition={val}");
+				Vector3 safePosition = transform.TransformPoint(new Vector3(0.8f, 0.6f, 0f));
+				player.transform.position = safePosition;
+				CalsafenAirshipDebug.Log($"[CalsafenAirships] Runebroom pilot detach success vehicle={gameObject.name} player={player.GetPlayerName()}/{player.GetPlayerID()} safePosition={safePosition}");
 			}
 			catch (Exception ex)
 			{
-				Debug.LogWarning($"[CalsafenAirships] Runebroom pilot detach failed vehicle={((Object)((Component)this).gameObject).name} player={player.GetPlayerName()}/{player.GetPlayerID()} error={ex.GetType().Name}: {ex.Message}");
+				Debug.LogWarning($"[CalsafenAirships] Runebroom pilot detach failed vehicle={gameObject.name} player={player.GetPlayerName()}/{player.GetPlayerID()} error={ex.GetType().Name}: {ex.Message}");
 			}
 		}
 
@@ -360,18 +354,18 @@ namespace RenlaFen.Airships
 		/// </summary>
 		private static string GetTransformPath(Transform target)
 		{
-			if ((Object)target == (Object)null)
+			if (target == null)
 			{
 				return "NULL";
 			}
-			string text = ((Object)target).name;
+			string path = target.name;
 			Transform parent = target.parent;
-			while ((Object)parent != (Object)null)
+			while (parent != null)
 			{
-				text = ((Object)parent).name + "/" + text;
+				path = parent.name + "/" + path;
 				parent = parent.parent;
 			}
-			return text;
+			return path;
 		}
 	}
 }

@@ -15,8 +15,7 @@ namespace RenlaFen.Airships
 		{
 			get
 			{
-				ConfigEntry<bool> obj = _enabled;
-				return obj != null && obj.Value;
+				return _enabled != null && _enabled.Value;
 			}
 		}
 
@@ -29,7 +28,7 @@ namespace RenlaFen.Airships
 		{
 			if (Enabled)
 			{
-				Debug.Log((object)message);
+				Debug.Log(message);
 			}
 		}
 
@@ -37,7 +36,7 @@ namespace RenlaFen.Airships
 		{
 			if (Enabled)
 			{
-				log.LogInfo((object)message);
+				log.LogInfo(message);
 			}
 		}
 	}

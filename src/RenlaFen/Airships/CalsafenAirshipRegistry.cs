@@ -156,8 +156,8 @@ public sealed class CalsafenAirshipRegistry
         // DestroyImmediate is used here and below because Destroy is deferred to the end of the
         // frame. With Destroy, the later scans and the validation log would still see these
         // components.
-        foreach (var floatingPrefab in vehicle.GetComponentsInChildren<Floating>(true))
-            UnityEngine.Object.DestroyImmediate(floatingPrefab);
+        foreach (var floating in vehicle.GetComponentsInChildren<Floating>(true))
+            UnityEngine.Object.DestroyImmediate(floating);
 
         InspectAndRemoveImpactEffects(vehicle, spec.ExposedName);
         InspectAndRemoveContainers(vehicle, spec.ExposedName);
