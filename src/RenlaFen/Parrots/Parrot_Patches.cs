@@ -279,7 +279,7 @@ namespace RenlaFen.Parrots
 
             // A missing timer reads as 0, so an egg that has not started still shows 0%. A
             // negative value hides the line.
-            float elapsedTime = zNetView.GetZDO().GetFloat("PR_HatchTimer", 0f);
+            float elapsedTime = zNetView.GetZDO().GetFloat(ParrotEggHatch.ZdoKey, 0f);
             float hatchTime = ParrotEggHatch.HatchTime;
 
             if (elapsedTime >= 0f)

@@ -5,7 +5,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
-using Object = UnityEngine.Object;
 
 namespace RenlaFen.Parrots
 {
@@ -23,25 +22,25 @@ namespace RenlaFen.Parrots
 		private static EffectList MakeEffects(params GameObject[] prefabs)
 		{
 			List<EffectList.EffectData> list = new List<EffectList.EffectData>();
-			foreach (GameObject val in prefabs)
+			foreach (GameObject prefab in prefabs)
 			{
-				if ((Object)(object)val != (Object)null)
+				if (prefab != null)
 				{
 					list.Add(new EffectList.EffectData
 					{
-						m_prefab = val,
+						m_prefab = prefab,
 						m_enabled = true
 					});
 				}
 			}
-			EffectList val2 = new EffectList();
-			val2.m_effectPrefabs = list.ToArray();
-			return val2;
+			EffectList effects = new EffectList();
+			effects.m_effectPrefabs = list.ToArray();
+			return effects;
 		}
 
 		private static void Postfix(Tameable __instance)
 		{
-			if (!((Object)((Component)__instance).gameObject).name.StartsWith("PR_Parrot1"))
+			if (!__instance.gameObject.name.StartsWith("PR_Parrot1"))
 			{
 				return;
 			}
@@ -65,20 +64,20 @@ namespace RenlaFen.Parrots
 				__instance.m_petEffect     = MakeEffects(petFx, chirp);    // chirp when petted
 				
 				ParrotDebugLog.Info(ParrotsPlugin.ParrotsLogger,
-	"Parrot Tameable VFX: tamed=" + ((Object)(object)tamedFx != (Object)null ? ((Object)tamedFx).name : "none") + ", pet=" + ((Object)(object)petFx != (Object)null ? ((Object)petFx).name : "none") + ", SFX=squawk+chirp");
+	"Parrot Tameable VFX: tamed=" + (tamedFx != null ? tamedFx.name : "none") + ", pet=" + (petFx != null ? petFx.name : "none") + ", SFX=squawk+chirp");
 			}
 
 			// Parrot procreation configuration
 			ConfigEntry<bool> breeding = ParrotsPlugin.BreedingEnabled;
 			// Used only for the log line below.
 			bool addedProcreation = false;
-			Procreation existingProcreation = ((Component)__instance).GetComponent<Procreation>();
+			Procreation existingProcreation = __instance.GetComponent<Procreation>();
 			// With breeding off, an existing Procreation is left in place, not removed.
 			if (breeding != null && breeding.Value)
 			{
-				if ((Object)(object)existingProcreation == (Object)null)
+				if (existingProcreation == null)
 				{
-					existingProcreation = ((Component)__instance).gameObject.AddComponent<Procreation>();
+					existingProcreation = __instance.gameObject.AddComponent<Procreation>();
 					addedProcreation = true;
 					ParrotDebugLog.Info(ParrotsPlugin.ParrotsLogger, "[CalsafenParrots] Added vanilla Procreation component.");
 				}
@@ -98,45 +97,39 @@ namespace RenlaFen.Parrots
 				// Offspring prefab is the parrot itself (PR_Parrot1)
 				GameObject selfPrefab = zs?.GetPrefab("PR_Parrot1");
 				// If the lookup fails, the offspring field keeps its previous value.
-				if ((Object)(object)selfPrefab != (Object)null)
+				if (selfPrefab != null)
 				{
 					existingProcreation.m_offspring = selfPrefab;
 				}
 				
 				// Assign love VFX at runtime
 				GameObject loveFx = zs?.GetPrefab("vfx_boar_love");
-				if ((Object)(object)loveFx != (Object)null)
+				if (loveFx != null)
 				{
 					existingProcreation.m_loveEffects = new EffectList
 					{
-						m_effectPrefabs = (EffectList.EffectData[])(object)new EffectList.EffectData[] { new EffectList.EffectData { m_prefab = loveFx, m_enabled = true } }
+						m_effectPrefabs = new EffectList.EffectData[] { new EffectList.EffectData { m_prefab = loveFx, m_enabled = true } }
 					};
 				}
 			}
 
-			ManualLogSource log = ParrotsPlugin.ParrotsLogger;
-			string text = "[CalsafenParrots] PR_Parrot1 hasTameable={0} hasProcreation={1} ProcreationAdded={2} FoodItems={3} PregnancyDuration={4}";
-			object[] array = new object[5]
-			{
-				(object)((Object)(object)__instance != (Object)null),
-				(object)((Object)(object)existingProcreation != (Object)null),
-				(object)addedProcreation,
-				(object)string.Join(",", ParrotsPlugin.FoodItemNames),
-				null
-			};
 			ConfigEntry<float> pregnancyDuration = ParrotsPlugin.PregnancyDuration;
 			// Prints "NULL" when PregnancyDuration is not bound, so the format call always gets
 			// five arguments.
-			array[4] = ((pregnancyDuration != null) ? pregnancyDuration.Value.ToString() : null) ?? "NULL";
-			ParrotDebugLog.Info(log, string.Format(text, array));
+			ParrotDebugLog.Info(ParrotsPlugin.ParrotsLogger, string.Format("[CalsafenParrots] PR_Parrot1 hasTameable={0} hasProcreation={1} ProcreationAdded={2} FoodItems={3} PregnancyDuration={4}",
+				__instance != null,
+				existingProcreation != null,
+				addedProcreation,
+				string.Join(",", ParrotsPlugin.FoodItemNames),
+				pregnancyDuration?.Value.ToString() ?? "NULL"));
 			
 			// Ensure ShoulderParrot component is present
-			if ((Object)(object)((Component)__instance).GetComponent<ShoulderParrot>() == (Object)null)
+			if (__instance.GetComponent<ShoulderParrot>() == null)
 			{
-				((Component)__instance).gameObject.AddComponent<ShoulderParrot>();
+				__instance.gameObject.AddComponent<ShoulderParrot>();
 			}
 			ParrotBreedingAudit.LogParrot(__instance);
-			ParrotsPlugin.ParrotsLogger.LogDebug((object)string.Format("Parrot Tameable: taming={0}s, breeding={1}, shoulder-ready", (object)__instance.m_tamingTime, (object)ParrotsPlugin.BreedingEnabled?.Value));
+			ParrotsPlugin.ParrotsLogger.LogDebug(string.Format("Parrot Tameable: taming={0}s, breeding={1}, shoulder-ready", __instance.m_tamingTime, ParrotsPlugin.BreedingEnabled?.Value));
 		}
 	}
 
@@ -149,17 +142,17 @@ namespace RenlaFen.Parrots
 		/// </summary>
 		private static void Postfix(Tameable __instance, ref string __result)
 		{
-			if (!((Object)((Component)__instance).gameObject).name.StartsWith("PR_Parrot1"))
+			if (!__instance.gameObject.name.StartsWith("PR_Parrot1"))
 			{
 				return;
 			}
-			Character component = ((Component)__instance).GetComponent<Character>();
-			if (!((Object)(object)component == (Object)null) && component.IsTamed())
+			Character character = __instance.GetComponent<Character>();
+			if (character != null && character.IsTamed())
 			{
 				string keyDisplayName = ShoulderParrot.GetKeyDisplayName();
-				ShoulderParrot component2 = ((Component)__instance).GetComponent<ShoulderParrot>();
+				ShoulderParrot shoulderParrot = __instance.GetComponent<ShoulderParrot>();
 				// A parrot without a ShoulderParrot component is treated as not on the shoulder.
-				if ((Object)(object)component2 != (Object)null && component2.IsOnShoulder)
+				if (shoulderParrot != null && shoulderParrot.IsOnShoulder)
 				{
 					__result = __result + "\n[<color=yellow><b>" + keyDisplayName + "</b></color>] " + Localization.instance.Localize("$parrot_dismount");
 					return;

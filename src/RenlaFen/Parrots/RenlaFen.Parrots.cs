@@ -253,8 +253,7 @@ namespace RenlaFen.Parrots
             // egg would add its own second each tick.
             if (!m_nview.IsOwner()) return;
 
-            ItemDrop drop = m_itemDrop;
-            var rb = drop != null ? drop.GetComponent<Rigidbody>() : null;
+            var rb = m_itemDrop != null ? m_itemDrop.GetComponent<Rigidbody>() : null;
             // The egg must be resting. An egg with no Rigidbody never counts and so never hatches.
             if (rb == null || !rb.IsSleeping()) return;
 
@@ -289,8 +288,7 @@ namespace RenlaFen.Parrots
             }
 
             // Spawn the macaw using its prefab name from ZNetScene
-            ZNetScene parrotScene = ZNetScene.instance;
-            GameObject macawPrefab = parrotScene != null ? parrotScene.GetPrefab("PR_Parrot1") : null;
+            GameObject macawPrefab = scene != null ? scene.GetPrefab("PR_Parrot1") : null;
             
             if (macawPrefab != null)
             {
