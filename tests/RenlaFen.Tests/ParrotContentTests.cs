@@ -27,7 +27,7 @@ public sealed class ParrotContentTests
     [Fact]
     public void ParrotPrefabsEggItemAndMacawReachTheGameWithTheAnimatorFromTheBundle()
     {
-        foreach (string name in ParrotAssets.Phase2BackendPrefabs)
+        foreach (string name in ParrotAssets.BackendPrefabs)
         {
             Assert.True(ZNetScene.instance.GetPrefab(name) != null, name + " is not in ZNetScene");
             Assert.Same(PrefabManager.Instance.GetPrefab(name), ZNetScene.instance.GetPrefab(name));
@@ -59,7 +59,7 @@ public sealed class ParrotContentTests
             _world.StartWorld();
 
             Assert.All(ParrotSettings, name => Assert.Null(WorldFixture.GetField<object>(ParrotsPlugin, name)));
-            foreach (string name in ParrotAssets.Phase2BackendPrefabs.Concat(new[] { "PR_Parrot1", "PR_ParrotEgg" }))
+            foreach (string name in ParrotAssets.BackendPrefabs.Concat(new[] { "PR_Parrot1", "PR_ParrotEgg" }))
             {
                 Assert.True(PrefabManager.Instance.GetPrefab(name) == null, name + " was registered");
             }

@@ -144,16 +144,16 @@ namespace RenlaFen.Parrots
         /// <summary>
         /// Prefabs that are directly registered as custom prefabs
         /// </summary>
-        public static readonly string[] Phase1RegisteredPrefabs =
+        public static readonly string[] RegisteredPrefabs =
         {
             "PR_Parrot1",
             "PR_ParrotEgg"
         };
 
         /// <summary>
-        /// Prefabs that exist in the bundle for future phases
+        /// Sound and ragdoll prefabs that ParrotRegistry registers as plain prefabs
         /// </summary>
-        public static readonly string[] Phase2BackendPrefabs =
+        public static readonly string[] BackendPrefabs =
         {
             "PR_SFX_Squawk",
             "PR_SFX_Chirp",

@@ -74,7 +74,7 @@ namespace RenlaFen.Parrots
         private void RegisterBackendPrefabs()
         {
             // These prefabs are registered with Jotunn PrefabManager.
-            foreach (var prefabName in ParrotAssets.Phase2BackendPrefabs)
+            foreach (var prefabName in ParrotAssets.BackendPrefabs)
             {
                 var prefab = _loader.LoadPrefab(prefabName);
                 PrefabManager.Instance.AddPrefab(prefab);
