@@ -701,7 +701,7 @@ namespace RenlaFen.Parrots
                     {
                         // The offset goes 0 → -4 m at phase 0.5 → 0 again, over SwoopDuration (4
                         // s).
-                        swoopOffset = -SwoopDepth * Mathf.Sin(m_swoopPhase * (float)Math.PI);
+                        swoopOffset = -SwoopDepth * Mathf.Sin(m_swoopPhase * Mathf.PI);
                     }
 
                     // The target ranges from 0.5 m (ripple and sweep low, full dive) to 10.5 m

@@ -315,10 +315,10 @@ public class ShoulderParrot : MonoBehaviour
     }
     else
     {
-      var flightBehaviors = closest.GetComponent<ParrotFlightBehavior>();
-      if (flightBehaviors != null)
+      var flightBehavior = closest.GetComponent<ParrotFlightBehavior>();
+      if (flightBehavior != null)
       {
-        flightBehaviors.CommandLandNearby(false);
+        flightBehavior.CommandLandNearby(false);
         PlayCallSFX(closest.transform.position);
         player.Message(MessageHud.MessageType.Center, Localization.instance.Localize("$parrot_whistle"), 0, null);
       }
@@ -339,10 +339,10 @@ public class ShoulderParrot : MonoBehaviour
     }
     else
     {
-      var flightBehaviors = closest.GetComponent<ParrotFlightBehavior>();
-      if (flightBehaviors != null)
+      var flightBehavior = closest.GetComponent<ParrotFlightBehavior>();
+      if (flightBehavior != null)
       {
-        flightBehaviors.CommandLandNearby(true);
+        flightBehavior.CommandLandNearby(true);
       }
       // The flag is set on the called parrot, whose own CheckSummonedArrival mounts it once it
       // comes within 10 units.
