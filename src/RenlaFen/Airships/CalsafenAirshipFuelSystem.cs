@@ -186,9 +186,8 @@ namespace RenlaFen.Airships
                     ancientCoreCount += item.m_stack;
 
                 string shared = item.m_shared != null ? item.m_shared.m_name : "NULL";
-                string localized = shared;
                 string dropPrefab = item.m_dropPrefab != null ? item.m_dropPrefab.name : "NULL";
-                CalsafenAirshipDebug.Log($"[CalsafenAirships] Fuel inventory item shared='{shared}' localized='{localized}' dropPrefab='{dropPrefab}' stack={item.m_stack} match={match}");
+                CalsafenAirshipDebug.Log($"[CalsafenAirships] Fuel inventory item shared='{shared}' localized='{shared}' dropPrefab='{dropPrefab}' stack={item.m_stack} match={match}");
             }
 
             CalsafenAirshipDebug.Log($"[CalsafenAirships] Fuel inventory valid Ancient Core count={ancientCoreCount}");
