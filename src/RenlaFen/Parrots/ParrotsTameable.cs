@@ -1,5 +1,4 @@
 using BepInEx.Configuration;
-using BepInEx.Logging;
 using HarmonyLib;
 using System;
 using System.Collections.Generic;
